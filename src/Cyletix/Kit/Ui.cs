@@ -17,6 +17,9 @@ namespace Cyletix.Kit
         public static System.Windows.Media.FontFamily Display = new System.Windows.Media.FontFamily("Bahnschrift, Segoe UI");
         public static readonly System.Windows.Media.FontFamily Body = new System.Windows.Media.FontFamily("Segoe UI");
         public static readonly System.Windows.Media.FontFamily Mono = new System.Windows.Media.FontFamily("Consolas");
+        /// <summary>Text colours by role, as the canonical hex values Palette maps.</summary>
+        public const string Text = "#F2F4FA", Muted = "#8A93AD", Faint = "#565F7A", Faint2 = "#7B8499",
+            Good = "#2BF5A0", Bad = "#FF6B78", Acc = "#FF2D4B", Warn = "#D9A441";
 
         // Theme palette: P() translates the canonical hex constants into the active theme's
         // colors; hex values without an entry pass through unchanged.
@@ -278,7 +281,7 @@ namespace Cyletix.Kit
 
         // -- page scaffolding ------------------------------------------------
         // Standard module header: kicker + title + subtitle + right-side actions
-        public static FrameworkElement Header(string kicker, string title, string sub, params UIElement[] actions)
+        public static FrameworkElement Header(string kicker, string title, string sub = null, params UIElement[] actions)
         {
             // The actions panel must be added before the text panel. LastChildFill gives the
             // remaining width to the last child, which is the text.

@@ -43,7 +43,7 @@ namespace NortaLor.App
         public static string ProfilesDir { get { return Path.Combine(Dir, "fortnite-profiles"); } }
 
         // The system snapshot from the last scan and the findings of older versions.
-        public static Tweaks.Core.SystemProfile Pc = new Core.SystemProfile();
+        public static Core.SystemProfile Pc = new Core.SystemProfile();
         public static List<Core.LegacyItem> Legacy = new List<Core.LegacyItem>();
         public static BenchStore Bench = new BenchStore();
 
@@ -72,7 +72,7 @@ namespace NortaLor.App
             Settings = Cyletix.Core.Json.Load<Settings>(SettingsFile, out who).Fix();
 
             string why;
-            Journal = Cyletix.Core.Json.Load<Tweaks.Core.Journal>(JournalFile, out why).Fix();
+            Journal = Cyletix.Core.Json.Load<Core.Journal>(JournalFile, out why).Fix();
 
             string bench;
             Bench = Cyletix.Core.Json.Load<BenchStore>(BenchFile, out bench).Fix();
@@ -92,7 +92,7 @@ namespace NortaLor.App
         }
 
         /// <summary>The engine is handed this to save the journal as it works.</summary>
-        public static void SaveJournal(Tweaks.Core.Journal j)
+        public static void SaveJournal(Core.Journal j)
         {
             Safe(() => Cyletix.Core.Json.Save(JournalFile, j));
         }

@@ -38,7 +38,7 @@ namespace NortaLor.App
         static string Healthy { get { return Path.Combine(Dir, "healthy.txt"); } }
         static string Failed { get { return Path.Combine(Dir, "failed.txt"); } }
 
-        public static string Edition { get { return State.Plan == Tweaks.Core.Plan.Free ? "free" : "tweaks"; } }
+        public static string Edition { get { return State.Plan == Core.Plan.Free ? "free" : "tweaks"; } }
 
         /// <summary>-1 / 0 / 1 (Natural version compare).</summary>
         public static int Compare(string a, string b)

@@ -177,9 +177,9 @@ namespace NortaLor.Core
             }
             // Several steps can share a target; Distinct stores each target once.
             ch.Targets = steps.Where(s => s.Restorable).Select(s => s.Target).Distinct().ToList();
-            // Nothing still records the optimization as applied, so Restore later puts the
+            // AlreadySet still records the optimization as applied, so Restore later puts the
             // originals back.
-            r.Outcome = changed ? Outcome.Done : Outcome.Nothing;
+            r.Outcome = changed ? Outcome.Applied : Outcome.AlreadySet;
             if (changed && o.Restart) AddRestart(o.Id);
             Journal.Note((changed ? "Applied " : "Already set: ") + o.Name +
                          (r.Lines.Count > 0 ? " — " + string.Join("; ", r.Lines) : ""), false, Clock());
@@ -338,13 +338,13 @@ namespace NortaLor.Core
             var run = new ModeRun { Mode = plan.Mode, At = Clock() };
             foreach (var item in plan.Items)
             {
-                if (item.State != ModeItemState.Apply) continue;
+                if (item.State != PlanState.WillApply) continue;
                 var preApplied = Journal.IsApplied(item.Opt.Id);
                 var r = Apply(item.Opt, p, userPlan, plan.Mode);
                 results.Add(r);
                 // Items that were already applied before this mode, or that were already in place
-                // (Nothing), are left out, so RestoreMode will not undo them.
-                if (r.Outcome == Outcome.Done && !preApplied) run.Applied.Add(item.Opt.Id);   // only count what we added
+                // (AlreadySet), are left out, so RestoreMode will not undo them.
+                if (r.Outcome == Outcome.Applied && !preApplied) run.Applied.Add(item.Opt.Id);   // only count what we added
             }
             // A new run replaces the earlier record for the same mode.
             Journal.Modes.RemoveAll(m => m.Mode == plan.Mode);

@@ -164,7 +164,7 @@ namespace NortaLor.UI
                     App.State.SaveBench();
                     // The stored verdict is replaced only by a usable run whose verdict has enough
                     // data. Short or broken runs leave the previous one in place.
-                    if (run.Usable && run.Verdict.Limit != Verdict.Kind.NotEnough) { App.State.Settings.LastVerdict = run.Verdict; App.State.SaveSettings(); }
+                    if (run.Usable && run.Verdict.Limit != Limit.Unknown) { App.State.Settings.LastVerdict = run.Verdict; App.State.SaveSettings(); }
                     Host.Toast(run.Usable ? label + ": " + run.AvgFps.ToString("0") + " FPS average, 1% low " + run.Low1.ToString("0") + "." : "Run saved but not usable: " + string.Join(" ", run.Problems), !run.Usable);
                     done?.Invoke(run);
                     Shell.Current.Reload();

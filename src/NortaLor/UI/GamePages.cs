@@ -98,8 +98,8 @@ public static class ChangesPage
                 M.H(M.Strong(opt?.Name ?? c.Id, 13.5), c.Mode != null ? M.Tag(c.Mode == "zero-delay" ? "0 Delay" : c.Mode == "max-fps" ? "Max FPS" : c.Mode, "#64646C") : null, opt != null && opt.Restart ? M.Tag("Restart", "#D9A441") : null),
                 M.Mt(M.P("Since " + c.At.ToLocalTime().ToString("d MMM yyyy HH:mm"), 11.5, "#64646C"), 2)));
             list.Children.Add(row);
-            foreach (var e in changes.Where(x => x.Id == c.Id))
-                list.Children.Add(M.Mt(new TextBlock { Text = "· " + e.Name + ":  before " + e.Before + "  ->  now " + e.After, FontFamily = Ui.Mono, FontSize = 11, Foreground = Ui.B("#9B9BA3"), TextWrapping = TextWrapping.Wrap }, 3));
+            foreach (var e in changes.Where(x => x.id == c.Id))
+                list.Children.Add(M.Mt(new TextBlock { Text = "· " + e.setting + ":  before " + e.was + "  ->  now " + e.now, FontFamily = Ui.Mono, FontSize = 11, Foreground = Ui.B("#9B9BA3"), TextWrapping = TextWrapping.Wrap }, 3));
         }
         page.Children.Add(M.Card(list, 20));
 
@@ -144,7 +144,7 @@ public static class ChangesPage
                         // example, "Foo = 1" becomes "Foo". Items with no step fall back to their
                         // key.
                         var r0 = new Result { Opt = new Optimization { Id = r.item.Key, Name = r.item.Step?.Describe().Split('=')[0].Trim() ?? r.item.Key } };
-                        r0.Outcome = r.ok ? Outcome.Restored : r.item.Step == null ? Outcome.Skipped : Outcome.Failed;
+                        r0.Outcome = r.ok ? Outcome.Restored : r.item.Step == null ? Outcome.NothingToRestore : Outcome.Failed;
                         r0.Detail = r.ok ? "" : r.detail;
                         return r0;
                     }).ToList();
@@ -217,11 +217,11 @@ public static class GamePage
         {
             // The picker leaves out apps already kept, apps kept by default and the game itself,
             // so the same name is never added twice.
-            var running = GameSession.Candidates().Where(x => !State.Settings.BeastKeep.Contains(x.Name) && !GameModeRules.AlwaysKept(x.Name) && !GameModeRules.IsGame(x.Name)).ToList();
+            var running = GameSession.Candidates().Where(x => !State.Settings.BeastKeep.Contains(x.process) && !GameModeRules.AlwaysKept(x.process) && !GameModeRules.IsGame(x.process)).ToList();
             if (running.Count == 0) { Host.Toast("Open the app first, then add it.", false); return; }
             // An empty window title adds no separator to the entry's label.
             Dialogs.Choose("Keep this app open?", "Beast Mode will not close it, it only runs at a lower priority.", running,
-                x => x.Name + (x.Title != "" ? "  ·  " + x.Title : ""), "KEEP", x => { State.Settings.BeastKeep.Add(x.Name); State.SaveSettings(); Refresh(); });
+                x => x.process + (x.title != "" ? "  ·  " + x.title : ""), "KEEP", x => { State.Settings.BeastKeep.Add(x.process); State.SaveSettings(); Refresh(); });
         }, "plus");
         add.IsEnabled = premium;
         add.HorizontalAlignment = HorizontalAlignment.Left;

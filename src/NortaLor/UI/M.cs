@@ -25,7 +25,7 @@ namespace NortaLor.UI
         /// <summary>
         /// Only the top margin is replaced; the other three sides are kept.
         /// </summary>
-        public static T Mt<T>(T el, double top) where T : FrameworkElement { el.Margin = new Thickness(el.Margin.Left, top, el.Margin.Right, el.Margin.Bottom); return el; }
+        public static T Mt<T>(this T el, double top) where T : FrameworkElement { el.Margin = new Thickness(el.Margin.Left, top, el.Margin.Right, el.Margin.Bottom); return el; }
         public static StackPanel Stack(params UIElement[] items)
         { var s = new StackPanel(); foreach (var i in items) if (i != null) s.Children.Add(i); return s; }
         public static WrapPanel Wrap(params UIElement[] items)
@@ -78,8 +78,8 @@ namespace NortaLor.UI
             if (o.Restart) { var t = Tag("Restart", Warn); t.Margin = new Thickness(0, 0, 5, 5); w.Children.Add(t); }
             if (o.IsOneTime) { var t = Tag("One-time", Dim); t.Margin = new Thickness(0, 0, 5, 5); w.Children.Add(t); }
             if (o.IsGuided) { var t = Tag("You do this", Dim); t.Margin = new Thickness(0, 0, 5, 5); w.Children.Add(t); }
-            // Essential items show no plan tag. Every higher plan is named.
-            if (o.Plan != Plan.Essential) { var t = Tag(Plans.Name(o.Plan), Dim); t.Margin = new Thickness(0, 0, 5, 5); w.Children.Add(t); }
+            // Free items show no plan tag. Every higher plan is named.
+            if (o.Plan != Plan.Free) { var t = Tag(Plans.Name(o.Plan), Dim); t.Margin = new Thickness(0, 0, 5, 5); w.Children.Add(t); }
             return w;
         }
 
@@ -92,7 +92,7 @@ namespace NortaLor.UI
         // ----------------------------------------------------------------
         // Banner: a one-line prompt that explains itself and offers its actions
         // ----------------------------------------------------------------
-        public static FrameworkElement Banner(string title, string text, string color, params UIElement[] actions)
+        public static FrameworkElement Banner(string title, string text, string color = Warn, params UIElement[] actions)
         {
             var dock = new DockPanel();
             var right = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
@@ -356,7 +356,7 @@ namespace NortaLor.UI
                 body.Children.Add(Mt(P("Restart Windows to finish: " + string.Join(", ", restart.Select(r => r.Opt.Name)) + ".", 12.5, Warn), 12));
 
             // Game settings are read by Fortnite at startup, so they take effect on the next launch.
-            if (res.Any(r => r.Opt != null && r.Opt.Area == Area.Game && r.Outcome == Outcome.Applied))
+            if (res.Any(r => r.Opt != null && r.Opt.Area == Area.Fortnite && r.Outcome == Outcome.Applied))
                 body.Children.Add(Mt(P("Start Fortnite to use the new settings. If you change graphics in Fortnite later, Fortnite's own values win.", 12), 8));
 
             var ok = Ui.Btn("OK", "Primary", () => Shell.Current.CloseDialog());

@@ -146,7 +146,7 @@ namespace NortaLor.Win
                 // A failing engine instance counts as 0 so one gone engine does not drop the whole
                 // beat; for example 60 + 55 is stored as 100.
                 try { if (gpu != null && gpu.Count > 0) gpuS.Add(Math.Min(100, gpu.Sum(g => { try { return g.NextValue(); } catch { return 0f; } }))); } catch { }
-                try { var m = Native.Memory(); ramTotal = m.total; ram.Add(m.used); } catch { }
+                try { var m = Native.Memory(); ramTotal = m.Total; ram.Add(m.Used); } catch { }
                 // Bytes to GiB, for example 4294967296 becomes 4.0.
                 try { if (vram != null) vramS.Add(vram.NextValue() / 1073741824.0); } catch { }
             }

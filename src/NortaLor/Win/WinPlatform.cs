@@ -206,7 +206,7 @@ namespace NortaLor.Win
                     var dw = Nvidia.ReadGlobal(Convert.ToUInt32(s.Name, 16));
                     return dw == null ? Current.Absent : Current.Of(dw.Value.ToString(CultureInfo.InvariantCulture));
 
-                case StepKind.RefreshRate: return Current.Of(Native.Display().hz.ToString(CultureInfo.InvariantCulture));
+                case StepKind.RefreshRate: return Current.Of(Native.Display().Hz.ToString(CultureInfo.InvariantCulture));
 
                 case StepKind.DxGlobal:
                 {
