@@ -4,6 +4,9 @@ using NortaLor.Core;
 using NortaLor.Win;
 using Xunit;
 
+// Mono keeps one registry per process and the tests share State: run the classes one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace NortaLor.Tests
 {
     public class CustomizationTests
