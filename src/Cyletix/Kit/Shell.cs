@@ -100,15 +100,18 @@ namespace Cyletix.Kit
             layer.Children.Add(card);
             Grid.SetColumnSpan(layer, 2); Children.Add(layer);
             Grid.SetColumnSpan(toasts, 2); Children.Add(toasts);
-            w.PreviewKeyDown += (s, e) => { if (e.Key == Key.Escape && DialogOpen && close.Visibility == Visibility.Visible) { CloseDialog(); e.Handled = true; } };
+            // Only the shell on screen takes Escape; a shell replaced by Pages.Rebuild stays attached to the window.
+            w.PreviewKeyDown += (s, e) => { if (Current == this && e.Key == Key.Escape && DialogOpen && close.Visibility == Visibility.Visible) { CloseDialog(); e.Handled = true; } };
 
             // Caption buttons come last so they stay usable over an open dialog; WindowChrome only
             // passes clicks in the caption band to elements marked hit-testable.
             var caption = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 8, 10, 0) };
             var max = Ui.IconBtn("max", "Maximize", () => w.WindowState = w.WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized);
             Action maxIcon = () => { bool m = w.WindowState == WindowState.Maximized; max.Content = Ui.Icon(m ? "unmax" : "max", 15); max.ToolTip = m ? "Restore" : "Maximize"; };
-            maxIcon();
-            w.StateChanged += (s, e) => maxIcon();
+            // A maximized window reaches past the screen by its 7 px frame, so the shell keeps that margin itself.
+            Action fit = () => { maxIcon(); Margin = new Thickness(w.WindowState == WindowState.Maximized ? 7 : 0); };
+            fit();
+            w.StateChanged += (s, e) => fit();
             foreach (var b in new[] { Ui.IconBtn("min", "Minimize", () => w.WindowState = WindowState.Minimized), max, Ui.IconBtn("x", "Close", w.Close, true) })
             {
                 WindowChrome.SetIsHitTestVisibleInChrome(b, true);

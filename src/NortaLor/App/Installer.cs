@@ -202,11 +202,11 @@ namespace NortaLor.App
 
                 if (Directory.Exists(InstallDir))
                 {
-                    // A running exe cannot delete itself. The detached cmd waits about 3 s (4
-                    // pings, 1 s apart) for this process to exit, then removes the folder.
+                    // A running exe cannot delete itself. The detached cmd waits (Wait-Process) until
+                    // this process has exited, then removes the folder.
                     if (IsInstalled)  // cannot delete our own exe
                         Process.Start(new ProcessStartInfo("cmd.exe",
-                            "/c ping 127.0.0.1 -n 4 >nul & rmdir /s /q \"" + InstallDir + "\"")
+                            "/c powershell -NoProfile -NonInteractive -Command Wait-Process -Id " + Process.GetCurrentProcess().Id + " -ErrorAction SilentlyContinue & rmdir /s /q \"" + InstallDir + "\"")
                             { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden });
                     else Directory.Delete(InstallDir, true);
                 }

@@ -253,7 +253,7 @@ public static class Program {
 		foreach (var g in p.Gpus) Console.WriteLine("gpu " + g.Name + " vendor=" + g.Vendor + " vram=" + g.VramMB + " integrated=" + g.Integrated + " driver=" + g.DriverDate);
 		Console.WriteLine("display " + p.DisplayHz + "/" + p.DisplayMaxHz + " Hz " + p.Width + "x" + p.Height);
 		Console.WriteLine("fortnite installed=" + p.FortniteInstalled + " config=" + p.FortniteConfigFound + " running=" + p.FortniteRunning);
-		var plat = new NortaLor.Win.WinPlatform();
+		var plat = new NortaLor.Win.WinPlatform { FortniteConfig = p.FortniteConfig };
 		int tested = 0, thrown = 0;
 		// Guided, one-time and not-applicable options are skipped, and only restorable steps are
 		// read. Nothing is written.

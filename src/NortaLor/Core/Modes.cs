@@ -15,16 +15,19 @@ namespace NortaLor.Core
                 Catalog.All.Where(o => o.Effects.HasFlag(Effect.Latency)), pc, plan, engine,
                 "In Fortnite, turn NVIDIA Reflex (On + Boost) or AMD Anti-Lag on: it keeps the render queue empty while you play.");
 
-        /// <summary>Max FPS: GPU work (Fortnite and graphics entries, the suggested Potato level) for a GPU-limited
+        /// <summary>Max FPS: GPU work (Fortnite and graphics entries, then the suggested Potato level) for a GPU-limited
         /// PC, the work next to the game (background and power entries) for a CPU-limited one, both when the limit
         /// is unclear. The last benchmark decides; without one, the hardware.</summary>
         public static ModePlan PlanMaxFps(SystemProfile pc, Plan plan, Engine engine, BenchVerdict last)
         {
             var limit = last?.Limit ?? Guess(pc);
             bool gpu = limit != Limit.Cpu, cpu = limit != Limit.Gpu;
-            var opts = new[] { Potato.Get(Potato.Suggest(pc, last)) }.Concat(Catalog.All.Where(o =>
+            // The Potato level goes last: it writes keys of the Fortnite entries, which would otherwise come back
+            // AlreadySet and be left out of the run that Restore previous undoes.
+            var opts = Catalog.All.Where(o =>
                 gpu && (o.Area == Area.Fortnite || o.Area == Area.Graphics) && o.Effects.HasFlag(Effect.Fps) ||
-                cpu && (o.Area == Area.Background || o.Area == Area.Power) && (o.Effects & (Effect.Fps | Effect.Lows | Effect.Resources)) != 0));
+                cpu && (o.Area == Area.Background || o.Area == Area.Power) && (o.Effects & (Effect.Fps | Effect.Lows | Effect.Resources)) != 0)
+                .Concat(new[] { Potato.Get(Potato.Suggest(pc, last)) });
             string why = limit == Limit.Gpu ? "your GPU limits Fortnite, so these lower the GPU's work."
                 : limit == Limit.Cpu ? "your CPU limits Fortnite, so these lower the work next to the game."
                 : "these lower both the GPU's work and the work next to the game.";

@@ -401,10 +401,10 @@ namespace NortaLor.UI
             }
 
             Section("Will be applied", plan.Items.Where(i => i.State == PlanState.WillApply));
-            // The switch edits optionalOn in place and does not call changed. The caller reads the
-            // set when it runs the plan.
+            // The switch edits optionalOn in place and calls changed, so the caller can refresh its counts and
+            // apply button; the caller reads the set when it runs the plan.
             Section("Optional (measure it)", plan.Items.Where(i => i.State == PlanState.Optional), it => Ui.Switch(optionalOn.Contains(it.Opt.Id),
-                v => { if (v) optionalOn.Add(it.Opt.Id); else optionalOn.Remove(it.Opt.Id); }));
+                v => { if (v) optionalOn.Add(it.Opt.Id); else optionalOn.Remove(it.Opt.Id); changed?.Invoke(); }));
             Section("You do this (Cyletix cannot)", plan.Items.Where(i => i.State == PlanState.Guided));
             Section("Already set on this PC", plan.Items.Where(i => i.State == PlanState.AlreadySet));
             Section("Close Fortnite first", plan.Items.Where(i => i.State == PlanState.CloseFortnite));
