@@ -29,6 +29,16 @@ namespace NortaLor.Tests
             Assert.Throws<FormatException>(() => Bench.ParseCsv(new[] { "Application,TimeInSeconds", Fn + ",1.0" }));
         }
 
+        [Fact]
+        public void StoredRunWithoutGpuDataOrProblemsReadsBackUnmeasuredAndUsable()
+        {
+            var r = Cyletix.Core.Json.Read<BenchRun>("{\"Id\":\"a\",\"Conditions\":{}}");
+
+            Assert.True(r.Usable);
+            Assert.Equal(-1, r.GpuBoundShare);
+            Assert.Equal(Fn, r.Conditions.Process);
+        }
+
         static FrameData Frames(params (int n, double ms)[] parts)
         {
             var d = new FrameData();

@@ -7,12 +7,12 @@ namespace NortaLor.Tests
 {
     public class CatalogTests
     {
-        // Settings by target; whatever is not in it reads as absent. Writes are kept, jobs refused.
+        // Settings by target; whatever is not in it reads as absent. Writes are kept (null removes), jobs refused.
         sealed class Os : IPlatform
         {
             public readonly Dictionary<string, string> Values = new Dictionary<string, string>();
             public Current Read(Step s) => Values.TryGetValue(s.Target, out var v) ? Current.Of(v) : Current.Absent;
-            public void Write(Step s, string value) => Values[s.Target] = value;
+            public void Write(Step s, string value) { if (value == null) Values.Remove(s.Target); else Values[s.Target] = value; }
             public string Run(Step s) => throw new System.NotSupportedException(s.Name);
         }
 
@@ -65,6 +65,11 @@ namespace NortaLor.Tests
 
             engine.ApplyMode(plan, pc, Plan.Free);
             Assert.Equal(new[] { "fn-vsync-off" }, engine.Journal.Modes.Single(m => m.Mode == "zero-delay").Applied);
+
+            // Applied a second time, the mode still undoes what its first run added.
+            engine.ApplyMode(Modes.PlanZeroDelay(pc, Plan.Free, engine), pc, Plan.Free);
+            engine.RestoreMode("zero-delay", pc);
+            Assert.False(engine.Journal.IsApplied("fn-vsync-off"));
         }
 
         [Fact]

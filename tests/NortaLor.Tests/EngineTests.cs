@@ -79,6 +79,16 @@ namespace NortaLor.Tests
         }
 
         [Fact]
+        public void AccentColourIsWrittenInEachValuesOwnByteOrder()
+        {
+            var os = new FakeOs();
+            new Engine(os, null).Apply(Opt("look-accent-cyletix"), Pc, Plan.Free);
+
+            Assert.Equal(unchecked((int)0xFF2E12B3).ToString(), os.Values["AccentColor"]);
+            Assert.Equal(unchecked((int)0xFFB3122E).ToString(), os.Values["ColorizationColor"]);
+        }
+
+        [Fact]
         public void RestoreKeepsATargetAnotherAppliedOptionStillUses()
         {
             var os = new FakeOs(); os.Values["HideFileExt"] = "1";

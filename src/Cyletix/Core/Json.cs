@@ -47,7 +47,7 @@ namespace Cyletix.Core
         /// <paramref name="note"/> is left empty when the file read cleanly or simply isn't
         /// there yet. When it can't be read, a copy of what was there is kept as
         /// <c>path + ".broken"</c> so nothing is thrown away on a guess, and the note says
-        /// that copy exists.
+        /// whether that copy exists.
         /// </summary>
         public static T Load<T>(string path, out string note) where T : class, new()
         {
@@ -62,11 +62,11 @@ namespace Cyletix.Core
             }
             catch (Exception ex)
             {
-                // The backup is best effort: if the copy fails too, the note still claims a
-                // .broken copy exists.
-                try { File.Copy(path, path + ".broken", true); } catch { }
-                note = "Your saved data could not be read (" + ex.Message +
-                       "). A copy was kept as " + Path.GetFileName(path) + ".broken.";
+                // The backup is best effort: if the copy fails too, the note says no copy was kept.
+                string kept;
+                try { File.Copy(path, path + ".broken", true); kept = "A copy was kept as " + Path.GetFileName(path) + ".broken."; }
+                catch (Exception cx) { kept = "No copy could be kept (" + cx.Message + ")."; }
+                note = "Your saved data could not be read (" + ex.Message + "). " + kept;
                 return new T();
             }
         }

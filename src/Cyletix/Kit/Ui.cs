@@ -136,7 +136,7 @@ namespace Cyletix.Kit
                 Padding = new Thickness(8, 2, 8, 2),
                 BorderThickness = new Thickness(1),
                 BorderBrush = B(color),
-                Background = filled ? B(color) : B("#14" + color.TrimStart('#')),
+                Background = filled ? B(color) : B("#14" + P(color).TrimStart('#')),
                 VerticalAlignment = VerticalAlignment.Center,
                 Child = new TextBlock
                 {
@@ -200,7 +200,7 @@ namespace Cyletix.Kit
                 int v;
                 // Unparseable text falls back to the slider's current value. Out-of-range numbers
                 // are clamped: with max 200, typing 250 commits 200.
-                if (!int.TryParse(box.Text.Trim(), out v)) v = (int)slider.Value;
+                if (!int.TryParse(box.Text.Trim(), out v)) v = (int)Math.Round(slider.Value);
                 v = Math.Max(min, Math.Min(max, v));
                 sync = true; box.Text = v.ToString(); slider.Value = v; sync = false;
                 // changed fires on every commit, even when the value is the same. A Return press

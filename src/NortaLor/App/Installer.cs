@@ -194,11 +194,12 @@ namespace NortaLor.App
 
                 try { Hklm.DeleteSubKeyTree(UninstallKey, false); } catch { }
 
-                // If the data folder cannot be deleted, the method returns early and the install
-                // directory is left in place.
+                // If the data folder cannot be deleted, the install directory is still removed and
+                // the data folder's error is returned at the end.
+                string dataError = null;
                 if (!keepData)
                     try { if (Directory.Exists(dataDir)) Directory.Delete(dataDir, true); }
-                    catch (Exception ex) { return "Your data folder could not be removed: " + ex.Message; }
+                    catch (Exception ex) { dataError = "Your data folder could not be removed: " + ex.Message; }
 
                 if (Directory.Exists(InstallDir))
                 {
@@ -210,7 +211,7 @@ namespace NortaLor.App
                             { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden });
                     else Directory.Delete(InstallDir, true);
                 }
-                return null;
+                return dataError;
             }
             catch (Exception ex) { return ex.Message; }
         }

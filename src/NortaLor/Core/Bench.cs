@@ -50,6 +50,8 @@ namespace NortaLor.Core { using Cyletix.Kit;
     /// </summary>
     [DataMember(Order = 6)] public string Process = "FortniteClient-Win64-Shipping.exe";  // which program was measured
     [DataMember(Order = 7)] public string PowerMode = "";      // Windows power plan during the run
+    // The data-contract serializer skips field initializers, so a stored part without some members gets the same defaults here.
+    [OnDeserializing] void Defaults(StreamingContext c) { Resolution = FrameCap = Scene = PowerMode = ""; Process = "FortniteClient-Win64-Shipping.exe"; }
   }
 
   [DataContract]
@@ -81,6 +83,8 @@ namespace NortaLor.Core { using Cyletix.Kit;
     /// Not a DataMember: it is computed from Problems on every read and never stored.
     /// </summary>
     public bool Usable { get { return Problems.Count == 0; } }   // a run with problems keeps its numbers, but never becomes a comparison
+    // The data-contract serializer skips field initializers, so a stored run without some parts gets the same defaults here.
+    [OnDeserializing] void Defaults(StreamingContext c) { GpuBoundShare = -1; Usage = new Usage(); Conditions = new Conditions(); Verdict = new BenchVerdict(); Problems = new List<string>(); }
   }
 
   public sealed class FrameData {

@@ -336,6 +336,8 @@ namespace NortaLor.Core
         {
             var results = new List<Result>();
             var run = new ModeRun { Mode = plan.Mode, At = Clock() };
+            // What an earlier run of this mode added and is still applied stays this mode's to undo.
+            run.Applied.AddRange(Journal.Modes.Where(m => m.Mode == plan.Mode).SelectMany(m => m.Applied).Where(Journal.IsApplied));
             foreach (var item in plan.Items)
             {
                 if (item.State != PlanState.WillApply) continue;
@@ -346,7 +348,7 @@ namespace NortaLor.Core
                 // (AlreadySet), are left out, so RestoreMode will not undo them.
                 if (r.Outcome == Outcome.Applied && !preApplied) run.Applied.Add(item.Opt.Id);   // only count what we added
             }
-            // A new run replaces the earlier record for the same mode.
+            // A new run replaces the earlier record for the same mode, keeping its still-applied items.
             Journal.Modes.RemoveAll(m => m.Mode == plan.Mode);
             Journal.Modes.Add(run);
             save(Journal);

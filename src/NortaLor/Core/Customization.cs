@@ -53,7 +53,8 @@ namespace NortaLor.Core
         private static List<Step> AccentOf(int abgr, bool onTaskbar) => new List<Step>
         {
             Step.Reg("HKCU", Dwm, "AccentColor", abgr),
-            Step.Reg("HKCU", Dwm, "ColorizationColor", abgr),
+            // ColorizationColor is the one value kept as 0xAARRGGBB, so red and blue swap places.
+            Step.Reg("HKCU", Dwm, "ColorizationColor", abgr & unchecked((int)0xFF00FF00) | (abgr & 0xFF) << 16 | (abgr >> 16) & 0xFF),
             Step.Reg("HKCU", Accent, "AccentColorMenu", abgr),
             Step.Reg("HKCU", Accent, "StartColorMenu", abgr),
             Step.Reg("HKCU", Pers, "ColorPrevalence", onTaskbar ? 1 : 0),

@@ -208,7 +208,7 @@ namespace NortaLor.UI
                 var exact = o.Steps(App.State.Pc);
                 if (exact.Count > 0)
                 {
-                    D("EXACT CHANGES", "");
+                    D("EXACT CHANGES", " ");
                     foreach (var s in exact)
                         details.Children.Add(Mt(new TextBlock { Text = "· " + s.Describe(), FontFamily = Ui.Mono, FontSize = 11,
                             Foreground = Ui.B(Muted), TextWrapping = TextWrapping.Wrap }, 2));

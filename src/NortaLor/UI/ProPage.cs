@@ -142,8 +142,8 @@ namespace NortaLor.UI
                     var undo = Ui.Btn("UNDO IT", "Ghost", () =>
                         Busy.Run("Restoring", _ => State.Engine.Restore(t.OptId, State.Pc), r =>
                         {
-                            t.Status = "done"; t.Result = "undone. " + cmp.Summary;
-                            State.SaveBench();
+                            // Like the apply step, the test closes only when the restore succeeded.
+                            if (r.Ok) { t.Status = "done"; t.Result = "undone. " + cmp.Summary; State.SaveBench(); }
                             M.ShowResults("Undone", new List<Result> { r });
                             ProPage.Refresh();
                         }));
@@ -390,6 +390,7 @@ namespace NortaLor.UI
             // Load the line with a large download and ping again.
             progress("Ping while downloading (about 15 seconds, up to 100 MB)...");
             var cts = new CancellationTokenSource();
+            Exception failed = null;
             var task = Task.Run(() =>
             {
                 try
@@ -404,12 +405,12 @@ namespace NortaLor.UI
                     {
                         var buf = new byte[65536];
                         // Reads and discards the body; the loop exists only to keep bytes flowing.
-                        // It ends on cancel, on end of stream, or when an exception is swallowed
-                        // by the catch below.
+                        // It ends on cancel, on end of stream, or when an exception is kept by
+                        // the catch below.
                         while (!cts.IsCancellationRequested && s.Read(buf, 0, buf.Length) > 0) { }
                     }
                 }
-                catch { }
+                catch (Exception e) { failed = e; }
             });
             // Gives the download two seconds to ramp up before the loaded pings start, so the
             // first loaded samples are taken while the line is already busy.
@@ -418,6 +419,8 @@ namespace NortaLor.UI
             // Cancel is only checked between reads, so the download stops at the next 64 KB chunk
             // or when the stream ends; the method does not wait for the task to finish.
             cts.Cancel();
+            if (task.IsCompleted && failed != null)
+                return ("?", "The test download failed (" + failed.Message + "), so the line was not loaded and no grade is given.");
             // If the download was already finished when loaded pings ran (a fast
             // line), nothing was actually loading the connection: don't call it clean.
             if (task.IsCompleted && loaded.Avg < idle.Avg + 2)

@@ -441,9 +441,10 @@ namespace NortaLor.Win
                     if ((sub.Attributes & FileAttributes.ReparsePoint) == 0) stack.Push(sub);
             }
         }
+        // Like SafeFiles, never enters a reparse point, so no folder outside d is listed.
         static IEnumerable<DirectoryInfo> SafeDirs(DirectoryInfo d)
         {
-            try { return d.GetDirectories("*", SearchOption.AllDirectories); }
+            try { return d.GetDirectories().Where(x => (x.Attributes & FileAttributes.ReparsePoint) == 0).SelectMany(x => new[] { x }.Concat(SafeDirs(x))).ToList(); }
             catch { return new DirectoryInfo[0]; }
         }
 

@@ -59,7 +59,7 @@ namespace NortaLor.Win
                        "--timed " + seconds + " --terminate_after_timed --no_console_stats " +
                        "--stop_existing_session --session_name NortaLorBench --terminate_on_proc_exit";
             var psi = new ProcessStartInfo(tool, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            var usage = new Sampler();
+            using var usage = new Sampler();
             using (var p = Process.Start(psi))
             {
                 // Both pipes are drained in the background so a full stdout or stderr buffer
@@ -98,7 +98,7 @@ namespace NortaLor.Win
         /// Whole-machine CPU/GPU/RAM/VRAM, sampled at a steady beat from when the run starts until PresentMon
         /// is done with Fortnite. GPU load is the sum of the 3D engines' utilisation, capped at 100.
         /// </summary>
-        sealed class Sampler
+        sealed class Sampler : IDisposable
         {
             PerformanceCounter cpu;
             List<PerformanceCounter> cores, gpu;
@@ -150,6 +150,9 @@ namespace NortaLor.Win
                 // Bytes to GiB, for example 4294967296 becomes 4.0.
                 try { if (vram != null) vramS.Add(vram.NextValue() / 1073741824.0); } catch { }
             }
+
+            // Closes every counter the sampler opened once the recording is done.
+            public void Dispose() { cpu?.Dispose(); vram?.Dispose(); cores?.ForEach(c => c.Dispose()); gpu?.ForEach(g => g.Dispose()); }
 
             public Usage Result()
             {
