@@ -1,13 +1,3 @@
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Windows;
-using System.Windows.Media.Animation;
-using Cyletix.Kit;
-using NortaLor.Core;
-using NortaLor.Win;
-using NortaLor.App;
-
 namespace NortaLor.App
 {
     /// <summary>

@@ -1,7 +1,5 @@
 using Cyletix.Kit;
-using NortaLor;
 using NortaLor.Core;
-using NortaLor.UI;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,16 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Runtime.Serialization;
-using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
-using Cyletix.Core;
 using Cyletix.Kit;
-using NortaLor.Core;
 
 namespace NortaLor.App
 {

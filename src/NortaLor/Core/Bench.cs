@@ -1,16 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Runtime.Serialization;
-using Microsoft.Win32;
-using System.Security.Principal;
-using System.Net.NetworkInformation;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media.Animation;
-using System.Windows.Input;
 
-namespace NortaLor.Core { using Cyletix.Kit;
+namespace NortaLor.Core {
 
   // A benchmark run on THIS PC, used to compare optimizations on the same PC. Results depend on the PC, the settings and the scene: do not compare with other PCs.
   [DataContract]

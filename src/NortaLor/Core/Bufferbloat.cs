@@ -1,5 +1,3 @@
-using System.Windows;
-
 namespace NortaLor.Core
 {
     // "Why does my ping spike when my brother downloads something?" When a line

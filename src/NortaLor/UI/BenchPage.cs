@@ -7,7 +7,6 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using Cyletix.Kit;
 using NortaLor.App;
 using NortaLor.Core;

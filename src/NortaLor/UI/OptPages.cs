@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Cyletix.Kit;
-using NortaLor;
 using NortaLor.Core;
 
 namespace NortaLor.UI
