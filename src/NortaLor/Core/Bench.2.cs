@@ -191,8 +191,8 @@ namespace NortaLor.Core
             return run;
         }
 
-        // <summary>Is this run limited by the GPU, the CPU or the game itself? This tells you which kind of tweak
-        // can help at all.</summary>
+        /// <summary>Is this run limited by the GPU, the CPU or the game itself? This tells you which kind of tweak
+        /// can help at all.</summary>
         public static BenchVerdict Verdict(BenchRun r, double? capFps)
         {
             var v = new BenchVerdict { AvgFps = r.AvgFps };

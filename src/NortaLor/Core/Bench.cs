@@ -40,10 +40,10 @@ namespace NortaLor.Core {
     /// Defaults to the Fortnite client so a run that does not set Process still names what was
     /// measured.
     /// </summary>
-    [DataMember(Order = 6)] public string Process = "FortniteClient-Win64-Shipping.exe";  // which program was measured
+    [DataMember(Order = 6)] public string Process = Fn.Exe;  // which program was measured
     [DataMember(Order = 7)] public string PowerMode = "";      // Windows power plan during the run
     // The data-contract serializer skips field initializers, so a stored part without some members gets the same defaults here.
-    [OnDeserializing] void Defaults(StreamingContext c) { Resolution = FrameCap = Scene = PowerMode = ""; Process = "FortniteClient-Win64-Shipping.exe"; }
+    [OnDeserializing] void Defaults(StreamingContext c) { Resolution = FrameCap = Scene = PowerMode = ""; Process = Fn.Exe; }
   }
 
   [DataContract]

@@ -33,14 +33,14 @@ namespace NortaLor.Core
                 For = "GPU-limited PCs and anyone who wants a cleaner view of the ground.", Tradeoff = "Fields look flat.",
                 Evidence = "Fortnite's own video option.", Conditional = "A small GPU saving; most visible on weak GPUs.",
                 Effects = Effect.Fps, Risk = Risk.Low, FortniteClosed = true, Admin = false, NotFor = NoFortnite,
-                StepsFor = S(Step.Ini("/Script/FortniteGame.FortGameUserSettings", "bShowGrass", "False")) });
+                StepsFor = S(Step.Ini(Fn.User, "bShowGrass", "False")) });
             L.Add(new Optimization { Id = "fn-dynamic-resolution-off", Name = "Fortnite: dynamic resolution off", Area = Area.Fortnite, Plan = Plan.Ultimate,
                 Changes = "Sets bUseDynamicResolution to False in GameUserSettings.ini.",
                 Why = "Dynamic resolution lowers the 3D resolution by itself when the GPU is busy, so the picture goes soft exactly in fights. Off, the image stays at the resolution you chose and the benchmark measures the same thing every time.",
                 For = "Players who want a stable, sharp image and comparable benchmark runs.", Tradeoff = "In heavy scenes FPS can drop instead of the resolution.",
                 Evidence = "Fortnite's own setting.",
                 Effects = Effect.Stability, Risk = Risk.Low, FortniteClosed = true, Admin = false, NotFor = NoFortnite,
-                StepsFor = S(Step.Ini("/Script/FortniteGame.FortGameUserSettings", "bUseDynamicResolution", "False")) });
+                StepsFor = S(Step.Ini(Fn.User, "bUseDynamicResolution", "False")) });
             L.Add(new Optimization { Id = "fn-textures-low", Name = "Fortnite: textures Low (6 GB VRAM or less)", Area = Area.Fortnite, Plan = Plan.Ultimate,
                 Changes = "Sets sg.TextureQuality to 0 (Low) in GameUserSettings.ini.",
                 Why = "When textures do not fit in video memory, the GPU swaps them over PCIe, which shows up as hitches and late-loading textures. Low textures keep Fortnite inside small VRAM budgets.",
@@ -48,7 +48,7 @@ namespace NortaLor.Core
                 Evidence = "Texture quality sets the texture streaming pool; video memory use is visible in the benchmark (VRAM used).",
                 Effects = Effect.Lows | Effect.Stutter, Risk = Risk.Low, FortniteClosed = true, Admin = false,
                 NotFor = p => { var w = NoFortnite(p); if (w != null) return w; return p.MainGpu == null || p.MainGpu.Integrated || p.MainGpu.VramMB <= 6200 ? null : "Your GPU has " + (p.MainGpu.VramMB / 1024) + " GB of video memory: higher textures fit."; },
-                StepsFor = S(Step.Ini("ScalabilityGroups", "sg.TextureQuality", "0")) });
+                StepsFor = S(Step.Ini(Fn.Sg, "sg.TextureQuality", "0")) });
             // Shares the "fn-cap" group with "fn-frame-cap-off"; both write the same
             // FrameRateLimit key, so the group keeps them as alternatives to each other.
             L.Add(new Optimization { Id = "fn-frame-cap-vrr", Name = "Fortnite: frame cap for G-SYNC / FreeSync", Area = Area.Fortnite, Plan = Plan.Pro, Exclusive = "fn-cap",
@@ -58,14 +58,14 @@ namespace NortaLor.Core
                 Conditional = "Only with a variable-refresh monitor; on a fixed-refresh monitor use the refresh-rate cap or no cap.",
                 Effects = Effect.Lows | Effect.Latency, Risk = Risk.Low, FortniteClosed = true, Admin = false,
                 NotFor = p => { var w = NoFortnite(p); if (w != null) return w; return p.DisplayHz >= 60 ? null : "Could not read the refresh rate."; },
-                StepsFor = p => new List<Step> { Step.Ini("/Script/FortniteGame.FortGameUserSettings", "FrameRateLimit", Fn.F(System.Math.Max(60, (p.DisplayMaxHz > 0 ? p.DisplayMaxHz : p.DisplayHz) - 3))) } });
+                StepsFor = p => new List<Step> { Step.Ini(Fn.User, "FrameRateLimit", Fn.F(Math.Max(60, (p.DisplayMaxHz > 0 ? p.DisplayMaxHz : p.DisplayHz) - 3))) } });
             L.Add(new Optimization { Id = "fn-frame-cap-off", Name = "Fortnite: no frame cap", Area = Area.Fortnite, Plan = Plan.Pro, Exclusive = "fn-cap",
                 Changes = "Sets FrameRateLimit to 0 (unlimited) in GameUserSettings.ini.",
                 Why = "Every frame the PC can make is shown, so the newest frame is always the one on screen. With NVIDIA Reflex on, the render queue stays empty even uncapped.",
                 For = "Competitive players with Reflex / Anti-Lag who want the most frames.", Tradeoff = "Frame times are less even than with a cap the PC can hold; more heat and power.",
                 Evidence = "How frame caps work; measure it with the A/B test against a cap.", Conditional = "Measure both: a cap often gives better 1% lows, no cap a little lower latency.",
                 Effects = Effect.Fps | Effect.Latency, Risk = Risk.Low, FortniteClosed = true, Admin = false, NotFor = NoFortnite,
-                StepsFor = S(Step.Ini("/Script/FortniteGame.FortGameUserSettings", "FrameRateLimit", Fn.F(0d))) });
+                StepsFor = S(Step.Ini(Fn.User, "FrameRateLimit", Fn.F(0d))) });
             L.Add(Guided("fn-replays-off", "Fortnite: replay recording off", Area.Fortnite, Plan.Pro, "Fortnite > Settings > Game > Replays",
                 new[] { "Set Record Replays to Off (or keep it on only when you want to review a match).", "Old replays can be removed with \"Delete Fortnite replays older than 30 days\"." },
                 "Writing the replay file in the background costs a little CPU and disk time during matches.", "Every PC that does not review replays.", "No replays of your matches.",

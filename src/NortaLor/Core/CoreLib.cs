@@ -107,7 +107,7 @@ namespace NortaLor.Core
             {
                 foreach (var s in steps)
                 {
-                    try { var line = os.Run(s); r.Lines.Add(line); }
+                    try { r.Lines.Add(os.Run(s)); }
                     catch (Exception e)
                     {
                         r.Outcome = Outcome.Failed; r.Detail = e.Message;
@@ -122,7 +122,7 @@ namespace NortaLor.Core
                 return r;
             }
 
-            // Phase 1: what is the state now (before Cyletix)?
+            // What is the state now (before Cyletix)?
             var written = new List<Step>();             // steps we actually change (for rollback)
             bool changed = false;
             foreach (var s in steps)
@@ -537,11 +537,11 @@ namespace NortaLor.Core
                     {
                         // keep the original line's indentation and key spelling (case), but replace the value
                         var indent = lines[i].Substring(0, lines[i].Length - lines[i].TrimStart().Length);
-                        var sep = lines[i].TrimStart();
+                        var keyText = lines[i].TrimStart();
                         // Spaces before '=' are dropped, so "Key = 5" becomes "Key=" plus the new
                         // value.
-                        sep = sep.Substring(0, sep.IndexOf('=')).TrimEnd();   // original key spelling
-                        lines[i] = indent + sep + "=" + value;
+                        keyText = keyText.Substring(0, keyText.IndexOf('=')).TrimEnd();   // original key spelling
+                        lines[i] = indent + keyText + "=" + value;
                     }
                     return;
                 }
@@ -567,24 +567,24 @@ namespace NortaLor.Core
         private static List<Step> Base(int res, int view, bool textures0) => new List<Step>
         {
             // DirectX 11 renderer
-            Step.Ini("D3DRHIPreference", "PreferredRHI", "dx11"),
-            Step.Ini("D3DRHIPreference", "PreferredFeatureLevel", "es31"),
+            Step.Ini(Fn.Rhi, "PreferredRHI", "dx11"),
+            Step.Ini(Fn.Rhi, "PreferredFeatureLevel", "es31"),
 
-            Step.Ini("PerformanceMode", "MeshQuality", "0"),
-            Step.Ini("ScalabilityGroups", "sg.ResolutionQuality", Fn.F(res)),    // 3D resolution %
-            Step.Ini("ScalabilityGroups", "sg.ViewDistanceQuality", view.ToString()),
-            Step.Ini("ScalabilityGroups", "sg.ShadowQuality", "0"),
-            Step.Ini("ScalabilityGroups", "sg.PostProcessQuality", "0"),
-            Step.Ini("ScalabilityGroups", "sg.EffectsQuality", "0"),
-            Step.Ini("ScalabilityGroups", "sg.FoliageQuality", "0"),
-            Step.Ini("ScalabilityGroups", "sg.AntiAliasingQuality", "0"),
-            Step.Ini("ScalabilityGroups", "sg.GlobalIlluminationQuality", "0"),
-            Step.Ini("ScalabilityGroups", "sg.ReflectionQuality", "0"),
-            Step.Ini("ScalabilityGroups", "sg.ShadingQuality", "0"),
+            Step.Ini(Fn.Perf, "MeshQuality", "0"),
+            Step.Ini(Fn.Sg, "sg.ResolutionQuality", Fn.F(res)),    // 3D resolution %
+            Step.Ini(Fn.Sg, "sg.ViewDistanceQuality", view.ToString()),
+            Step.Ini(Fn.Sg, "sg.ShadowQuality", "0"),
+            Step.Ini(Fn.Sg, "sg.PostProcessQuality", "0"),
+            Step.Ini(Fn.Sg, "sg.EffectsQuality", "0"),
+            Step.Ini(Fn.Sg, "sg.FoliageQuality", "0"),
+            Step.Ini(Fn.Sg, "sg.AntiAliasingQuality", "0"),
+            Step.Ini(Fn.Sg, "sg.GlobalIlluminationQuality", "0"),
+            Step.Ini(Fn.Sg, "sg.ReflectionQuality", "0"),
+            Step.Ini(Fn.Sg, "sg.ShadingQuality", "0"),
             // V-Sync and motion blur off
-            Step.Ini("/Script/FortniteGame.FortGameUserSettings", "bUseVSync", "False"),
-            Step.Ini("/Script/FortniteGame.FortGameUserSettings", "bMotionBlur", "False"),
-        }.Concat(textures0 ? new[] { Step.Ini("ScalabilityGroups", "sg.TextureQuality", "0") } : new Step[0]).ToList();
+            Step.Ini(Fn.User, "bUseVSync", "False"),
+            Step.Ini(Fn.User, "bMotionBlur", "False"),
+        }.Concat(textures0 ? new[] { Step.Ini(Fn.Sg, "sg.TextureQuality", "0") } : new Step[0]).ToList();
 
         public static readonly List<Optimization> Levels = new List<Optimization>
         {

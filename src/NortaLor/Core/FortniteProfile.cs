@@ -9,17 +9,17 @@ namespace NortaLor.Core
         public static List<(string, string)> Summary(IniFile f)
         {
             var r = new List<(string, string)>();
-            var mode = f.Get("D3DRHIPreference", "PreferredRHI") ?? "";
-            var feat = f.Get("D3DRHIPreference", "PreferredFeatureLevel");
+            var mode = f.Get(Fn.Rhi, "PreferredRHI") ?? "";
+            var feat = f.Get(Fn.Rhi, "PreferredFeatureLevel");
             r.Add(("Rendering mode", mode == "dx11" && feat == "es31" ? "Performance" : mode == "dx12" ? "DirectX 12" : mode == "dx11" ? "DirectX 11" : mode == "" ? "(default)" : mode));
-            r.Add(("Resolution", (f.Get("/Script/FortniteGame.FortGameUserSettings", "ResolutionSizeX") ?? "?") + " × " + (f.Get("/Script/FortniteGame.FortGameUserSettings", "ResolutionSizeY") ?? "?")));
-            var fps = f.Get("/Script/FortniteGame.FortGameUserSettings", "FrameRateLimit");
+            r.Add(("Resolution", (f.Get(Fn.User, "ResolutionSizeX") ?? "?") + " × " + (f.Get(Fn.User, "ResolutionSizeY") ?? "?")));
+            var fps = f.Get(Fn.User, "FrameRateLimit");
             double v; r.Add(("Frame cap", fps == null ? "(default)" : double.TryParse(fps, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v) && v <= 0 ? "Unlimited" : ((int)System.Math.Round(v)) + " FPS"));
-            r.Add(("3D resolution", (f.Get("ScalabilityGroups", "sg.ResolutionQuality") ?? "?").Split('.')[0] + "%"));
-            r.Add(("View distance", Quality(f.Get("ScalabilityGroups", "sg.ViewDistanceQuality"))));
-            r.Add(("Shadows", Quality(f.Get("ScalabilityGroups", "sg.ShadowQuality"))));
-            r.Add(("V-Sync", f.Get("/Script/FortniteGame.FortGameUserSettings", "bUseVSync") ?? "?"));
-            var win = f.Get("/Script/FortniteGame.FortGameUserSettings", "FullscreenMode");
+            r.Add(("3D resolution", (f.Get(Fn.Sg, "sg.ResolutionQuality") ?? "?").Split('.')[0] + "%"));
+            r.Add(("View distance", Quality(f.Get(Fn.Sg, "sg.ViewDistanceQuality"))));
+            r.Add(("Shadows", Quality(f.Get(Fn.Sg, "sg.ShadowQuality"))));
+            r.Add(("V-Sync", f.Get(Fn.User, "bUseVSync") ?? "?"));
+            var win = f.Get(Fn.User, "FullscreenMode");
             r.Add(("Window mode", win == "0" ? "Fullscreen" : win == "1" ? "Windowed Fullscreen" : win == "2" ? "Windowed" : "?"));
             return r;
         }

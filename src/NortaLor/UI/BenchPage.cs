@@ -123,8 +123,8 @@ namespace NortaLor.UI
             try
             {
                 var cfg = IniFile.Parse(File.ReadAllBytes(App.State.Pc.FortniteConfig));
-                cond.Resolution = (cfg.Get("/Script/FortniteGame.FortGameUserSettings", "ResolutionSizeX") ?? "?") + "x" + (cfg.Get("/Script/FortniteGame.FortGameUserSettings", "ResolutionSizeY") ?? "?");
-                cond.FrameCap = cfg.Get("/Script/FortniteGame.FortGameUserSettings", "FrameRateLimit") ?? "";
+                cond.Resolution = (cfg.Get(Fn.User, "ResolutionSizeX") ?? "?") + "x" + (cfg.Get(Fn.User, "ResolutionSizeY") ?? "?");
+                cond.FrameCap = cfg.Get(Fn.User, "FrameRateLimit") ?? "";
             }
             catch { }
             double cp;

@@ -18,7 +18,7 @@ namespace NortaLor.Win
 
         // ---------- Fortnite ----------
         public static bool FortniteRunning() =>
-            Process.GetProcessesByName(Path.GetFileNameWithoutExtension("FortniteClient-Win64-Shipping.exe")).Length > 0;
+            Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Fn.Exe)).Length > 0;
 
         /// <summary>
         /// WMI errors are logged and give an empty list, so the callers never see an exception from
@@ -190,7 +190,7 @@ namespace NortaLor.Win
                         // below are tried only if no manifest gives an existing exe.
                         if (!item.TryGetValue("AppName", out var a) || a as string != "Fortnite") continue;
                         if (!item.TryGetValue("InstallLocation", out var loc) || !(loc is string l)) continue;
-                        var exe = Path.Combine(l, @"FortniteGame\Binaries\Win64\FortniteClient-Win64-Shipping.exe");
+                        var exe = Path.Combine(l, @"FortniteGame\Binaries\Win64\" + Fn.Exe);
                         if (File.Exists(exe)) return exe;
                     }
                     catch { }
@@ -198,7 +198,7 @@ namespace NortaLor.Win
             }
             foreach (var c in new[] { @"C:\Program Files\Epic Games\Fortnite", @"D:\Epic Games\Fortnite", @"D:\Program Files\Epic Games\Fortnite", @"E:\Epic Games\Fortnite" })
             {
-                var exe = Path.Combine(c, @"FortniteGame\Binaries\Win64\FortniteClient-Win64-Shipping.exe");
+                var exe = Path.Combine(c, @"FortniteGame\Binaries\Win64\" + Fn.Exe);
                 if (File.Exists(exe)) return exe;
             }
             return null;

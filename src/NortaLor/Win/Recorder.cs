@@ -55,7 +55,7 @@ namespace NortaLor.Win
             var csv = Path.Combine(workDir, "run-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".csv");
             // Output goes to a fresh timestamped CSV; if no file appears after PresentMon exits,
             // the recording is treated as empty.
-            var args = "--process_name FortniteClient-Win64-Shipping.exe --output_file \"" + csv + "\" " +
+            var args = "--process_name " + Fn.Exe + " --output_file \"" + csv + "\" " +
                        "--timed " + seconds + " --terminate_after_timed --no_console_stats " +
                        "--stop_existing_session --session_name NortaLorBench --terminate_on_proc_exit";
             var psi = new ProcessStartInfo(tool, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -84,7 +84,7 @@ namespace NortaLor.Win
                 if (!File.Exists(csv))
                     throw new InvalidOperationException("PresentMon recorded nothing" + Msg(err.Result + outp.Result) + ". It needs administrator rights and Fortnite in front.");
             }
-            var frames = Bench.ParseCsv(File.ReadLines(csv), "FortniteClient-Win64-Shipping.exe");
+            var frames = Bench.ParseCsv(File.ReadLines(csv), Fn.Exe);
             return (frames, usage.Result());
         }
 
