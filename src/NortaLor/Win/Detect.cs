@@ -293,7 +293,7 @@ namespace NortaLor.Win
     public static class Jobs
     {
         static string Local => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        static string Fn(string sub) => Path.Combine(Local, @"FortniteGame\Saved", sub);
+        static string FortniteSaved(string sub) => Path.Combine(Local, @"FortniteGame\Saved", sub);
 
         public static string Run(Step s, WinPlatform os)
         {
@@ -321,12 +321,12 @@ namespace NortaLor.Win
                     }, f => (DateTime.Now - f.LastWriteTime).TotalHours > 24);
 
                 case "clean-fortnite-logs":
-                    return Clean("Fortnite logs and crash reports", new[] { Fn("Logs"), Fn("Crashes") }, _ => true);
+                    return Clean("Fortnite logs and crash reports", new[] { FortniteSaved("Logs"), FortniteSaved("Crashes") }, _ => true);
 
                 case "clean-old-replays":
                     // Only .replay files older than 30 days are removed; other files in the folder
                     // stay.
-                    return Clean("Replays older than 30 days", new[] { Fn("Demos") }, f => f.Extension.Equals(".replay", StringComparison.OrdinalIgnoreCase) && (DateTime.Now - f.LastWriteTime).TotalDays > 30);
+                    return Clean("Replays older than 30 days", new[] { FortniteSaved("Demos") }, f => f.Extension.Equals(".replay", StringComparison.OrdinalIgnoreCase) && (DateTime.Now - f.LastWriteTime).TotalDays > 30);
 
                 case "flush-dns":
                     if (!Native.FlushDns()) throw new InvalidOperationException("Windows did not empty the DNS cache.");

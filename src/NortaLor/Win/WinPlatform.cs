@@ -191,7 +191,7 @@ namespace NortaLor.Win
                 case StepKind.PowerPlan: return Current.Of(Native.ActiveScheme().ToString());
                 // An empty overlay is reported as the all-zero GUID, the same value written back
                 // when clearing.
-                case StepKind.PowerOverlay: { var g = Native.Overlay(); return Current.Of(g == "" ? "00000000-0000-0000-0000-000000000000" : g); }
+                case StepKind.PowerOverlay: { var g = Native.Overlay(); return Current.Of(g == "" ? Guid.Empty.ToString() : g); }
 
                 case StepKind.Ini:
                 {
@@ -250,13 +250,13 @@ namespace NortaLor.Win
                     // delete.
                     if (value == null) break;
                     // Hive carries the plan GUID for the step; without one the active plan is changed.
-                    var planOf = string.IsNullOrEmpty(s.Hive) ? Native.ActiveScheme() : new Guid(s.Hive);
-                    Native.WriteAc(planOf, new Guid(s.Path), new Guid(s.Name), uint.Parse(value, CultureInfo.InvariantCulture));
+                    var plan = string.IsNullOrEmpty(s.Hive) ? Native.ActiveScheme() : new Guid(s.Hive);
+                    Native.WriteAc(plan, new Guid(s.Path), new Guid(s.Name), uint.Parse(value, CultureInfo.InvariantCulture));
                     break;
 
                 // Restoring a null plan does nothing.
-                case StepKind.PowerPlan: if (value != null) { var g = new Guid(value); Native.SetScheme(g); } break;
-                case StepKind.PowerOverlay: Native.SetOverlay(value ?? "00000000-0000-0000-0000-000000000000"); break;
+                case StepKind.PowerPlan: if (value != null) Native.SetScheme(new Guid(value)); break;
+                case StepKind.PowerOverlay: Native.SetOverlay(value ?? Guid.Empty.ToString()); break;
 
                 case StepKind.Ini:
                     var f = LoadIni();
