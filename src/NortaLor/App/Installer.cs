@@ -100,7 +100,7 @@ namespace NortaLor.App
                     k.SetValue("DisplayName", DisplayName);
                     // The version string here must match the one in SyncVersion and in the
                     // NgenOnce marker.
-                    k.SetValue("DisplayVersion", "11.0.1");
+                    k.SetValue("DisplayVersion", Program.Version);
                     k.SetValue("Publisher", DisplayName);
                     k.SetValue("DisplayIcon", InstalledExe + ",0");
                     k.SetValue("InstallLocation", InstallDir);
@@ -149,7 +149,7 @@ namespace NortaLor.App
             if (!IsInstalled) return;
             // One marker per version, so a new version is precompiled once. If the marker write
             // fails, ngen runs again on the next start.
-            string marker = Path.Combine(dataDir, "ngen-11.0.1");
+            string marker = Path.Combine(dataDir, "ngen-" + Program.Version);
             if (File.Exists(marker)) return;
             Ngen(InstalledExe, true);
             try { File.WriteAllText(marker, DateTime.Now.ToString("o")); }
@@ -162,8 +162,8 @@ namespace NortaLor.App
             {
                 if (IsInstalled)
                     using (RegistryKey k = Hklm.OpenSubKey(UninstallKey, true))
-                        if (k != null && (k.GetValue("DisplayVersion") as string) != "11.0.1")
-                            k.SetValue("DisplayVersion", "11.0.1");
+                        if (k != null && (k.GetValue("DisplayVersion") as string) != Program.Version)
+                            k.SetValue("DisplayVersion", Program.Version);
             }
             catch { }
         }

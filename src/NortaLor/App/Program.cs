@@ -169,10 +169,10 @@ public static class Program {
 		if (Installer.IsInstalled || State.Settings.AskedInstall) return;
 		State.Settings.AskedInstall = true;
 		State.SaveSettings();
-		Dialogs_Install();
+		ShowInstallDialog();
 	}
 
-	public static void Dialogs_Install() {
+	public static void ShowInstallDialog() {
 		bool desktop = true;
 		var p = new StackPanel();
 		p.Children.Add(Ui.Title("Install NortaLor", 17));
@@ -345,15 +345,15 @@ public static class GameSession {
 	// What is running right now, offered as the apps to put away. Skips the ones that would break the PC if closed.
 	public static List<(string process, string path, string title)> Candidates() {
 		var skip = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "explorer", "NortaLor", "FortniteClient-Win64-Shipping", "EpicGamesLauncher", "dwm", "ApplicationFrameHost", "SystemSettings", "TextInputHost", "ShellExperienceHost", "StartMenuExperienceHost", "SearchHost", "LockApp" };
-		var outL = new List<(string, string, string)>();
+		var found = new List<(string, string, string)>();
 		foreach (var p in Process.GetProcesses()) try {
 			// Only processes with a main window are offered, and each process name appears once.
-			if (p.MainWindowHandle == IntPtr.Zero || skip.Contains(p.ProcessName) || outL.Any(x => x.Item1 == p.ProcessName)) continue;
+			if (p.MainWindowHandle == IntPtr.Zero || skip.Contains(p.ProcessName) || found.Any(x => x.Item1 == p.ProcessName)) continue;
 			// When the path cannot be read, it stays "".
 			string path = ""; try { path = p.MainModule.FileName; } catch { }
-			outL.Add((p.ProcessName, path, p.MainWindowTitle));
+			found.Add((p.ProcessName, path, p.MainWindowTitle));
 		} catch { } finally { p.Dispose(); }
-		return outL.OrderBy(x => x.Item1).ToList();
+		return found.OrderBy(x => x.Item1).ToList();
 	}
 }
 

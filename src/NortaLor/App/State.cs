@@ -11,7 +11,7 @@ namespace NortaLor.App
         public static readonly List<string> Notes = new List<string>();
         public static Win.WinPlatform Os;
 
-        static readonly string[] LEGACY_FOLDERS = { "NortaLor", "NortaLorFree", "NortaLorUltimate", "NortaLorAscendant" };
+        static readonly string[] LegacyFolders = { "NortaLor", "NortaLorFree", "NortaLorUltimate", "NortaLorAscendant" };
 
         public static string Dir
         {
@@ -65,20 +65,20 @@ namespace NortaLor.App
         public static void Load()
         {
             Directory.CreateDirectory(Dir);
-            string who;
+            string settingsNote;
             // Each file is read independently, and whatever message its load reports is only
             // collected into Notes, so one damaged file never stops the other two from loading.
-            Settings = Cyletix.Core.Json.Load<Settings>(SettingsFile, out who).Fix();
+            Settings = Cyletix.Core.Json.Load<Settings>(SettingsFile, out settingsNote).Fix();
 
-            string why;
-            Journal = Cyletix.Core.Json.Load<Core.Journal>(JournalFile, out why).Fix();
+            string journalNote;
+            Journal = Cyletix.Core.Json.Load<Core.Journal>(JournalFile, out journalNote).Fix();
 
-            string bench;
-            Bench = Cyletix.Core.Json.Load<BenchStore>(BenchFile, out bench).Fix();
+            string benchNote;
+            Bench = Cyletix.Core.Json.Load<BenchStore>(BenchFile, out benchNote).Fix();
 
             // Only non-empty messages are kept. A clean load leaves Notes unchanged, so callers
             // can test Notes.Count to see whether anything went wrong.
-            foreach (string n in new[] { who, why, bench })
+            foreach (string n in new[] { settingsNote, journalNote, benchNote })
             {
                 if (!string.IsNullOrEmpty(n)) Notes.Add(n);
             }
@@ -149,33 +149,31 @@ namespace NortaLor.App
             // The list is cleared first so a repeated call does not pile up old entries.
             Legacy.Clear();
             string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            foreach (string v in LEGACY_FOLDERS)
+            foreach (string v in LegacyFolders)
             {
-                string file = System.IO.Path.Combine(local, v, "captures.json");
+                string file = Path.Combine(local, v, "captures.json");
                 // A folder that cannot be read is logged and skipped, so the others are still
                 // scanned.
-                try { if (System.IO.File.Exists(file)) Legacy.AddRange(Legacy_Parse(System.IO.File.ReadAllText(file))); }
+                try { if (File.Exists(file)) Legacy.AddRange(Core.Legacy.ParseCaptures(File.ReadAllText(file))); }
                 catch (Exception ex) { Host.Log("legacy " + v + ": " + ex.Message); }
             }
-            var seen = new System.Collections.Generic.HashSet<string>();
+            var seen = new HashSet<string>();
             // HashSet.Add returns false for a key it already holds, so only the first item with a
-            // given Key is kept. Earlier folders in LEGACY_FOLDERS therefore take precedence.
+            // given Key is kept. Earlier folders in LegacyFolders therefore take precedence.
             Legacy.RemoveAll(x => !seen.Add(x.Key));
         }
-
-        static IEnumerable<Core.LegacyItem> Legacy_Parse(string json) { return NortaLor.Core.Legacy.ParseCaptures(json); }
 
         /// <summary>Moves the old capture files aside under a dated name.</summary>
         public static void RetireLegacyFiles()
         {
             string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            foreach (string v in LEGACY_FOLDERS)
+            foreach (string v in LegacyFolders)
             {
-                string file = System.IO.Path.Combine(local, v, "captures.json");
+                string file = Path.Combine(local, v, "captures.json");
                 try
                 {
-                    if (System.IO.File.Exists(file))
-                        System.IO.File.Move(file, file + ".restored-by-10-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
+                    if (File.Exists(file))
+                        File.Move(file, file + ".restored-by-10-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
                 }
                 catch (Exception ex) { Host.Log("legacy retire: " + ex.Message); }
             }

@@ -59,11 +59,11 @@ namespace NortaLor.App
             var got = LicenseService.Http("GET", "https://nortalor.example/api/v1/updates/manifest?edition=" + Edition + "&channel=stable", null, 20000, "application/json");
             // A status of 0 is treated as no connection, and any other non-200 status is reported
             // with its code.
-            if (got.Item1 != 200) { error = got.Item1 == 0 ? "The update server could not be reached." : "The update server answered " + got.Item1 + "."; return null; }
+            if (got.status != 200) { error = got.status == 0 ? "The update server could not be reached." : "The update server answered " + got.status + "."; return null; }
 
             try
             {
-                var env = Cyletix.Core.Json.Read<UpdSigned>(got.Item2);
+                var env = Cyletix.Core.Json.Read<UpdSigned>(got.body);
                 // The key id has to match before the signature is checked. A manifest signed under
                 // a different kid is rejected even if its signature is valid.
                 if (env.Kid != Kid || !Cyletix.Core.Es256.Verify(Encoding.ASCII.GetBytes(env.Payload),
@@ -77,7 +77,7 @@ namespace NortaLor.App
                 if (m.Product != "nortalor" || m.Edition != Edition || m.Schema < 2) { error = "The update information is for another product."; return null; }
                 // Only a version strictly newer than 11.0.1 is offered. An equal or older one
                 // returns null with error still null, which means there is no update.
-                return m.Version != null && Compare(m.Version, "11.0.1") > 0 ? m : null;
+                return m.Version != null && Compare(m.Version, Program.Version) > 0 ? m : null;
             }
             catch (Exception e) { error = "The update information could not be read (" + e.Message + ")."; return null; }
         }
@@ -85,7 +85,7 @@ namespace NortaLor.App
         /// <summary>Downloads to our own folder. Returns the path, and deletes the file again on any mismatch.</summary>
         public static string Download(UpdManifest m, Action<string> progress)
         {
-            string from = m.Download != null ? m.Download.From : null;
+            string from = m.Download?.From;
             // A plain From URL is used unless the manifest asks for an entitlement. In that case a
             // licensed link is requested, and it replaces From.
             if (m.Download != null && m.Download.Requires != null)
@@ -94,9 +94,9 @@ namespace NortaLor.App
                 if (rec == null || rec.Token == null) throw new InvalidOperationException("Activate your license on this PC first.");
                 string body = "{\"edition\":\"" + Edition + "\",\"channel\":\"stable\",\"token\":" + Cyletix.Core.Json.Write(rec.Token) + ",\"device\":\"" + LicenseService.Device + "\"}";
                 var got = LicenseService.Http("POST", "https://nortalor.example/api/v1/updates/download", body, 30000, "application/json");
-                var link = got.Item2 == null ? null : Cyletix.Core.Json.Read<UpdLink>(got.Item2);
-                if (got.Item1 != 200 || link == null || link.Url == null)
-                    throw new InvalidOperationException(got.Item1 != 0 ? (link != null ? link.Message : null) ?? "The server answered " + got.Item1 + "." : "Could not reach nortalor.example.");
+                var link = got.body == null ? null : Cyletix.Core.Json.Read<UpdLink>(got.body);
+                if (got.status != 200 || link == null || link.Url == null)
+                    throw new InvalidOperationException(got.status != 0 ? link?.Message ?? "The server answered " + got.status + "." : "Could not reach nortalor.example.");
                 // The signed manifest, not the server URL, is the integrity anchor. A substituted EXE still
                 // fails the size and SHA-256 checks below — this just fails earlier with a clearer message.
                 if (!string.Equals(link.Sha256, m.File.Sha256, StringComparison.OrdinalIgnoreCase))
@@ -112,7 +112,7 @@ namespace NortaLor.App
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             using (var web = new WebClient())
             {
-                web.Headers["User-Agent"] = "NortaLor/11.0.1";
+                web.Headers["User-Agent"] = "NortaLor/" + Program.Version;
                 web.DownloadFile(from, path);
             }
 
@@ -162,12 +162,12 @@ namespace NortaLor.App
             Directory.CreateDirectory(previousDir);
             // Pending records the target version. ConfirmHealth in the new build looks for it
             // there.
-            File.WriteAllText(Pending, "{\"from\":\"11.0.1\",\"to\":\"" + toVersion + "\"}");
+            File.WriteAllText(Pending, "{\"from\":\"" + Program.Version + "\",\"to\":\"" + toVersion + "\"}");
             // Any old healthy marker is removed so that only the new build's first start can write
             // it.
             try { File.Delete(Healthy); } catch { }
 
-            string c=Q(current), s=Q(staged), old=Q(current + ".old"), prev=Q(Path.Combine(previousDir, "NortaLor-11.0.1.exe")), heal=Q(Healthy), fail=Q(Failed), pend=Q(Pending);
+            string c=Q(current), s=Q(staged), old=Q(current + ".old"), prev=Q(Path.Combine(previousDir, "NortaLor-" + Program.Version + ".exe")), heal=Q(Healthy), fail=Q(Failed), pend=Q(Pending);
             var q = new StringBuilder().AppendLine("$ErrorActionPreference = 'Stop'");
             // The helper waits up to 90 seconds for this process to exit, because the running EXE
             // cannot be moved while it is in use.
@@ -216,7 +216,7 @@ namespace NortaLor.App
                 if (File.Exists(Failed)) { var p = File.ReadAllText(Failed).Split('|'); File.Delete(Failed); note = "NortaLor " + p[0] + " did not start correctly on this PC, so version 11.0.1 was put back automatically. Nothing else changed."; }
                 // Only the build whose version matches the pending "to" writes the healthy marker.
                 // That marker is what the waiting helper polls for before it keeps the update.
-                if (File.Exists(Pending) && File.ReadAllText(Pending).Contains("\"to\":\"11.0.1\"")) { Directory.CreateDirectory(Dir); File.WriteAllText(Healthy, "11.0.1"); File.Delete(Pending); note = "Updated to 11.0.1. Your settings, license and changes were kept."; }
+                if (File.Exists(Pending) && File.ReadAllText(Pending).Contains("\"to\":\"" + Program.Version + "\"")) { Directory.CreateDirectory(Dir); File.WriteAllText(Healthy, Program.Version); File.Delete(Pending); note = "Updated to 11.0.1. Your settings, license and changes were kept."; }
             }
             catch (Exception e) { Host.Log("update health: " + e.Message); }
             return note;
