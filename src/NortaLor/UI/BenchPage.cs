@@ -194,11 +194,9 @@ namespace NortaLor.UI
             AddCell("RESULT", 4, Ui.Faint, false, false, ref a);
             foreach (var d in c.Deltas)
             {
-                // The header occupies row 0. The post-increment assigns the current row to the
-                // local and advances the cursor, while AddCell places the cells at the advanced
-                // row. Each delta therefore lands one row below the header, and the new
-                // RowDefinition exists before the cells use it.
-                int row = a.row++;
+                // The header occupies row 0. The cursor is advanced first, so each delta lands one
+                // row below the header, and the new RowDefinition exists before the cells use it.
+                a.row++;
                 a.g.RowDefinitions.Add(new RowDefinition());
                 AddCell(d.Metric, 0, Ui.Text, true, false, ref a);
                 AddCell(d.Before.ToString("0.0"), 1, Ui.Muted, false, true, ref a);

@@ -141,10 +141,10 @@ public static class ChangesPage
                         // The name is the part of the step description before the first '='. For
                         // example, "Foo = 1" becomes "Foo". Items with no step fall back to their
                         // key.
-                        var r0 = new Result { Opt = new Optimization { Id = r.item.Key, Name = r.item.Step?.Describe().Split('=')[0].Trim() ?? r.item.Key } };
-                        r0.Outcome = r.ok ? Outcome.Restored : r.item.Step == null ? Outcome.NothingToRestore : Outcome.Failed;
-                        r0.Detail = r.ok ? "" : r.detail;
-                        return r0;
+                        var result = new Result { Opt = new Optimization { Id = r.item.Key, Name = r.item.Step?.Describe().Split('=')[0].Trim() ?? r.item.Key } };
+                        result.Outcome = r.ok ? Outcome.Restored : r.item.Step == null ? Outcome.NothingToRestore : Outcome.Failed;
+                        result.Detail = r.ok ? "" : r.detail;
+                        return result;
                     }).ToList();
                     State.Journal.Note("NortaLor 8 / 9 changes put back: " + res.Count(r => r.ok) + " ok, " + failed.Count + " failed.", failed.Count > 0);
                     // Legacy files, the legacy list and the checked flag are cleared only when no
@@ -227,10 +227,10 @@ public static class GamePage
         keep.Children.Add(add);
         // The setting stores the opposite of the checkbox: checked means reopen, so BeastNoReopen
         // is set to !v.
-        var norepeat = Ui.Check("Open the closed apps again when Fortnite closes", !State.Settings.BeastNoReopen, v => { State.Settings.BeastNoReopen = !v; State.SaveSettings(); });
-        norepeat.IsEnabled = premium;
-        norepeat.Margin = new Thickness(0, 12, 0, 0);
-        keep.Children.Add(norepeat);
+        var reopen = Ui.Check("Open the closed apps again when Fortnite closes", !State.Settings.BeastNoReopen, v => { State.Settings.BeastNoReopen = !v; State.SaveSettings(); });
+        reopen.IsEnabled = premium;
+        reopen.Margin = new Thickness(0, 12, 0, 0);
+        keep.Children.Add(reopen);
         page.Children.Add(M.Card(keep, 20));
         return page;
     }

@@ -45,12 +45,11 @@ namespace NortaLor.UI
             // Dim gets fixed neutral colors. Any other color must be "#RRGGBB", because a
             // two-digit alpha is prepended for the fill, for example "#D9A441" becomes
             // "#14D9A441".
-            var b = new Border { CornerRadius = new CornerRadius(4), Padding = new Thickness(7, 2, 7, 2), BorderThickness = new Thickness(1),
+            return new Border { CornerRadius = new CornerRadius(4), Padding = new Thickness(7, 2, 7, 2), BorderThickness = new Thickness(1),
                 BorderBrush = Ui.B(color == Dim ? "#2E2E33" : color), Background = Ui.B(color == Dim ? "#16161A" : "#14" + color.TrimStart('#')),
                 VerticalAlignment = VerticalAlignment.Center,
                 Child = new TextBlock { Text = text.ToUpperInvariant(), FontSize = 9.5, FontFamily = Ui.Mono, FontWeight = System.Windows.FontWeights.SemiBold,
                     Foreground = Ui.B(color == Dim ? Soft : color) } };
-            return b;
         }
 
         public static IEnumerable<string> EffectNames(Effect e)

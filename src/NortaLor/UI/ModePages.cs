@@ -184,10 +184,7 @@ namespace NortaLor.UI
                 else if (st == M.Status.On) act = Ui.Btn("UNDO (YOUR SETTINGS BACK)", "Ghost", () => M.Undo(lvl.Id, () => Shell.Current.Reload()), "restore");
                 else
                 {
-                    // A local copy so each button's lambda captures its own level rather than the
-                    // loop variable.
-                    var l = lvl;
-                    act = Ui.Btn("USE " + lvl.Name.ToUpperInvariant(), "Primary", () => M.Apply(new[] { l }, () => Shell.Current.Reload()));
+                    act = Ui.Btn("USE " + lvl.Name.ToUpperInvariant(), "Primary", () => M.Apply(new[] { lvl }, () => Shell.Current.Reload()));
                     // Only Off and AlreadySet may be applied; any other status leaves the button
                     // visible but disabled.
                     act.IsEnabled = st == M.Status.Off || st == M.Status.AlreadySet;
@@ -211,8 +208,8 @@ namespace NortaLor.UI
             show.Children.Add(Ui.SectionTitle("list", "Exactly what changes", "GameUserSettings.ini keys, the same ones Fortnite writes from its Video menu."));
             // The key list is always taken from the "potato-max" level for this PC, whichever
             // level is on.
-            foreach (var st2 in Core.Potato.Get("potato-max").Steps(App.State.Pc))
-                show.Children.Add(new TextBlock { Text = "[" + st2.Path + "] " + st2.Name + " = " + st2.Value, FontFamily = Ui.Mono, FontSize = 11, Foreground = Ui.B("#9B9BA3") }.Mt(2));
+            foreach (var step in Core.Potato.Get("potato-max").Steps(App.State.Pc))
+                show.Children.Add(new TextBlock { Text = "[" + step.Path + "] " + step.Name + " = " + step.Value, FontFamily = Ui.Mono, FontSize = 11, Foreground = Ui.B("#9B9BA3") }.Mt(2));
             show.Children.Add(M.P("Potato Clear keeps 3D resolution at 100% and textures as they are; Potato Ultra uses 50% and view distance Near. A copy of your settings file is saved before the first change.", 12, "#9B9BA3").Mt(8));
             stack.Children.Add(M.Card(show, 20).Mt(12));
             return stack;

@@ -59,7 +59,7 @@ namespace NortaLor.UI
                 page.Children.Add(M.Banner("Fortnite is running", "Close it to change its settings: it rewrites the file when it exits."));
 
             List<Optimization> fortniteList = Catalog.All
-                .Where(o => o.Area == Area.Fortnite || (o.Id.StartsWith("fn-") && o.Area != Area.Fortnite)).ToList();
+                .Where(o => o.Area == Area.Fortnite || o.Id.StartsWith("fn-")).ToList();
             page.Children.Add(M.Mt(M.Group("Fortnite settings", "Applied to GameUserSettings.ini; Fortnite reads them at start.",
                 fortniteList.Where(o => !o.IsGuided), Refresh), 12));
             page.Children.Add(M.Group("In Fortnite, the launcher or the driver panel", "Cyletix cannot (or may not) change these for you. Steps are shown only for your hardware.",
@@ -138,7 +138,6 @@ namespace NortaLor.UI
                 border.Margin = new Thickness(0, 0, 0, 12);
                 // Two cards per row: card i goes to column i % 2 and row i / 2, so cards 0 and 1
                 // share row 0 and card 2 starts row 1.
-                Grid.SetRow(border, i / 2);
                 Ui.At(grid, border, i % 2, i / 2);
                 i++;
             }

@@ -92,7 +92,7 @@ namespace NortaLor.UI
                 return M.Card(box, 20);
             }
 
-            var o2 = Engine.Find(t.OptId);
+            var opt = Engine.Find(t.OptId);
             // group id "ab-<testid>"
             var grp = "ab-" + t.Id;
             // Runs belong to a test through the group id, and only runs marked usable count toward
@@ -100,7 +100,7 @@ namespace NortaLor.UI
             var before = State.Bench.Runs.Where(r => r.Group == grp && r.Label == "Before" && r.Usable).ToList();
             var after = State.Bench.Runs.Where(r => r.Group == grp && r.Label == "After" && r.Usable).ToList();
 
-            box.Children.Add(M.Strong("Testing: " + o2?.Name, 14));
+            box.Children.Add(M.Strong("Testing: " + opt?.Name, 14));
             box.Children.Add(M.Mt(M.P("Step 1: " + before.Count + " / 3 runs before.  Step 2: apply.  Step 3: " + after.Count + " / 3 runs after.", 12.5, "#CFCFD5"), 6));
 
             var row = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
@@ -109,7 +109,7 @@ namespace NortaLor.UI
                 row.Children.Add(Ui.Btn("RECORD BEFORE RUN", "Primary", () =>
                     BenchPage.Record("Before", grp, _ => { }), "play"));
                 var apply = Ui.Btn("APPLY IT NOW", "Ghost", () =>
-                    Busy.Run("Applying", _ => State.Engine.Apply(o2, State.Pc, State.Plan, null), r =>
+                    Busy.Run("Applying", _ => State.Engine.Apply(opt, State.Pc, State.Plan, null), r =>
                     {
                         // The test moves to the after step only when the engine reports Applied;
                         // any other outcome leaves it at "before" so the user can retry or cancel.
