@@ -32,7 +32,7 @@ public static class ChangesPage
 
         if (State.Journal.PendingRestart.Count > 0)
             page.Children.Add(M.Banner("Restart needed",
-                string.Join(", ", State.Journal.PendingRestart.Select(id => Engine.Find(id)?.Name ?? id)) + " take effect after a restart.", "#D9A441",
+                string.Join(", ", State.Journal.PendingRestart.Select(id => Engine.Find(id)?.Name ?? id)) + " take effect after a restart.", M.Warn,
                 Ui.Btn("I RESTARTED", "Ghost", () => { State.Journal.PendingRestart.Clear(); State.SaveJournal(State.Journal); Refresh(); })));
 
         if (State.Legacy.Count > 0)
@@ -45,14 +45,14 @@ public static class ChangesPage
             // The list shows at most 12 items, with a count line for the rest. Items without a
             // step are drawn in amber and show their note, so the user can set them by hand.
             foreach (var r in State.Legacy.Take(12))
-                card.Children.Add(M.Mt(new TextBlock { Text = "· " + (r.Step?.Describe() ?? r.Key) + (r.Step == null ? "  (" + r.Note + ")" : ""), FontFamily = Ui.Mono, FontSize = 11, Foreground = Ui.B(r.Step == null ? "#D9A441" : "#9B9BA3"), TextWrapping = TextWrapping.Wrap }, 2));
+                card.Children.Add(M.Mt(new TextBlock { Text = "· " + (r.Step?.Describe() ?? r.Key) + (r.Step == null ? "  (" + r.Note + ")" : ""), FontFamily = Ui.Mono, FontSize = 11, Foreground = Ui.B(r.Step == null ? M.Warn : M.Muted), TextWrapping = TextWrapping.Wrap }, 2));
             if (State.Legacy.Count > 12) card.Children.Add(M.Mt(M.P($"… and {State.Legacy.Count - 12} more.", 11.5), 2));
             var go = Ui.Btn($"PUT BACK ALL {restorable.Count} ORIGINAL VALUES", "Primary", RestoreLegacy, "restore");
             // Keeping marks the legacy set as checked but leaves the items in place, so they can
             // still be put back from here later.
             var keep = Ui.Btn("KEEP THEM", "Ghost", () => { State.Settings.LegacyChecked = true; State.SaveSettings(); Host.Toast("Kept. You can still put them back here.", false); Refresh(); });
             card.Children.Add(M.Mt(M.H(go, keep), 12));
-            card.Children.Add(M.Mt(M.P("Some need a restart (boot options, services). Items Cyletix 10 cannot put back are listed with their original value so you can set them yourself.", 11.5, "#64646C"), 8));
+            card.Children.Add(M.Mt(M.P("Some need a restart (boot options, services). Items Cyletix 10 cannot put back are listed with their original value so you can set them yourself.", 11.5, M.Dim), 8));
             page.Children.Add(M.Card(card, 20));
         }
 
@@ -93,11 +93,11 @@ public static class ChangesPage
             // Known modes get a short label, and any other mode string is shown as is. The Restart
             // tag appears only when the optimization is known and needs a restart.
             row.Children.Add(M.Stack(
-                M.H(M.Strong(opt?.Name ?? c.Id, 13.5), c.Mode != null ? M.Tag(c.Mode == "zero-delay" ? "0 Delay" : c.Mode == "max-fps" ? "Max FPS" : c.Mode, "#64646C") : null, opt != null && opt.Restart ? M.Tag("Restart", "#D9A441") : null),
-                M.Mt(M.P("Since " + c.At.ToLocalTime().ToString("d MMM yyyy HH:mm"), 11.5, "#64646C"), 2)));
+                M.H(M.Strong(opt?.Name ?? c.Id, 13.5), c.Mode != null ? M.Tag(c.Mode == "zero-delay" ? "0 Delay" : c.Mode == "max-fps" ? "Max FPS" : c.Mode, M.Dim) : null, opt != null && opt.Restart ? M.Tag("Restart", M.Warn) : null),
+                M.Mt(M.P("Since " + c.At.ToLocalTime().ToString("d MMM yyyy HH:mm"), 11.5, M.Dim), 2)));
             list.Children.Add(row);
             foreach (var e in changes.Where(x => x.id == c.Id))
-                list.Children.Add(M.Mt(new TextBlock { Text = "· " + e.setting + ":  before " + e.was + "  ->  now " + e.now, FontFamily = Ui.Mono, FontSize = 11, Foreground = Ui.B("#9B9BA3"), TextWrapping = TextWrapping.Wrap }, 3));
+                list.Children.Add(M.Mt(new TextBlock { Text = "· " + e.setting + ":  before " + e.was + "  ->  now " + e.now, FontFamily = Ui.Mono, FontSize = 11, Foreground = Ui.B(M.Muted), TextWrapping = TextWrapping.Wrap }, 3));
         }
         page.Children.Add(M.Card(list, 20));
 
@@ -105,8 +105,8 @@ public static class ChangesPage
         log.Children.Add(Ui.SectionTitle("book", "Log", "What Cyletix did, newest first (also failures)."));
         // Only the last 40 log entries are shown, newest first. Failed entries are red.
         foreach (var l in State.Journal.Log.AsEnumerable().Reverse().Take(40))
-            log.Children.Add(M.Mt(new TextBlock { Text = l.At.ToLocalTime().ToString("dd.MM HH:mm") + "  " + l.Text, FontFamily = Ui.Mono, FontSize = 11, Foreground = Ui.B(l.Error ? "#E0243C" : "#9B9BA3"), TextWrapping = TextWrapping.Wrap }, 3));
-        if (State.Journal.Log.Count == 0) log.Children.Add(M.P("Empty.", 12, "#9B9BA3"));
+            log.Children.Add(M.Mt(new TextBlock { Text = l.At.ToLocalTime().ToString("dd.MM HH:mm") + "  " + l.Text, FontFamily = Ui.Mono, FontSize = 11, Foreground = Ui.B(l.Error ? M.Cyletix : M.Muted), TextWrapping = TextWrapping.Wrap }, 3));
+        if (State.Journal.Log.Count == 0) log.Children.Add(M.P("Empty.", 12, M.Muted));
         page.Children.Add(M.Card(log, 20));
         return page;
     }
@@ -175,7 +175,7 @@ public static class GamePage
         // checkbox are disabled.
         var premium = State.Has(Plan.Premium);
         if (!premium)
-            page.Children.Add(M.Banner("Premium", "Game Boost and Beast Mode are included in Premium, Ultimate and Pro.", "#E0243C",
+            page.Children.Add(M.Banner("Premium", "Game Boost and Beast Mode are included in Premium, Ultimate and Pro.", M.Cyletix,
                 Ui.Btn("UNLOCK", "Ghost", () => s.Go("license"))));
 
         var current = GameModeRules.Parse(State.Settings.GameMode);
@@ -192,10 +192,10 @@ public static class GamePage
             // Preview shows which apps the current mode would close or lower right now. The close
             // list is shown only in Beast Mode.
             var (close, lower) = App.GameModeRunner.Preview(current);
-            if (current == GameModeKind.Beast) live.Children.Add(M.Mt(M.P(close.Count == 0 ? "Right now Beast Mode would not close anything." : "If Fortnite started now, Beast Mode would close: " + string.Join(", ", close) + ".", 12.5, "#CFCFD5"), 6));
-            if (lower.Count > 0) live.Children.Add(M.Mt(M.P("Lower priority: " + string.Join(", ", lower) + ".", 12.5, "#CFCFD5"), 6));
+            if (current == GameModeKind.Beast) live.Children.Add(M.Mt(M.P(close.Count == 0 ? "Right now Beast Mode would not close anything." : "If Fortnite started now, Beast Mode would close: " + string.Join(", ", close) + ".", 12.5, M.Soft), 6));
+            if (lower.Count > 0) live.Children.Add(M.Mt(M.P("Lower priority: " + string.Join(", ", lower) + ".", 12.5, M.Soft), 6));
         }
-        live.Children.Add(M.Mt(M.P("Apps are asked to close the normal way, like clicking X. An app that wants you to save first is never forced: it stays open with a lower priority. How much this helps depends on what runs on your PC; measure it with the Benchmark page.", 12, "#64646C"), 10));
+        live.Children.Add(M.Mt(M.P("Apps are asked to close the normal way, like clicking X. An app that wants you to save first is never forced: it stays open with a lower priority. How much this helps depends on what runs on your PC; measure it with the Benchmark page.", 12, M.Dim), 10));
         page.Children.Add(M.Mt(M.Card(live, 20), 12));
 
         var keep = new StackPanel();
@@ -242,10 +242,10 @@ public static class GamePage
     static FrameworkElement Choice(string title, string icon, string text, bool selected, bool enabled, string value)
     {
         var sp = new StackPanel();
-        sp.Children.Add(M.H(Ui.Icon(icon, 18, selected ? "#FF2D4B" : "#9B9BA3"), M.Strong(title.ToUpperInvariant(), 14)));
+        sp.Children.Add(M.H(Ui.Icon(icon, 18, selected ? "#FF2D4B" : M.Muted), M.Strong(title.ToUpperInvariant(), 14)));
         sp.Children.Add(M.Mt(M.P(text, 12.5), 8));
         if (selected)
-            sp.Children.Add(M.Mt(M.H(M.Tag(value == "off" ? "Selected" : "Active", "#E0243C")), 14));
+            sp.Children.Add(M.Mt(M.H(M.Tag(value == "off" ? "Selected" : "Active", M.Cyletix)), 14));
         else
         {
             var use = Ui.Btn("USE " + title.ToUpperInvariant(), "Ghost", () =>

@@ -41,20 +41,20 @@ namespace NortaLor.UI
             stack.Children.Add(Ui.Header(kicker, title, plan.Summary, back, apply));
 
             if (App.State.Plan < need)
-                stack.Children.Add(M.Banner("Included in " + Plans.Name(need), "This is the plan for your PC. Unlock " + Plans.Name(need) + " to apply it.", "#E0243C", Ui.Btn("UNLOCK", "Ghost", () => s.Go("license"))));
+                stack.Children.Add(M.Banner("Included in " + Plans.Name(need), "This is the plan for your PC. Unlock " + Plans.Name(need) + " to apply it.", M.Cyletix, Ui.Btn("UNLOCK", "Ghost", () => s.Go("license"))));
 
             if (run != null)
-                stack.Children.Add(M.Banner(title + " is on", "Since " + run.At.ToLocalTime().ToString("d MMM HH:mm") + ": " + run.Applied.Count + " change(s) made by this mode. Restore previous puts back exactly those; settings that were already on before stay.", "#3CCB8A", Ui.Btn("VIEW CHANGES", "Ghost", () => s.Go("changes"))));
+                stack.Children.Add(M.Banner(title + " is on", "Since " + run.At.ToLocalTime().ToString("d MMM HH:mm") + ": " + run.Applied.Count + " change(s) made by this mode. Restore previous puts back exactly those; settings that were already on before stay.", M.Good, Ui.Btn("VIEW CHANGES", "Ghost", () => s.Go("changes"))));
 
             // Materialised once so the count and the null check read the same sequence; a null tag
             // is passed when nothing needs a restart.
             var reboots = plan.NeedRestart.ToList();
             var counts = M.Wrap(
-                M.Tag(plan.ToApply.Count() + " will change", "#E0243C"),
-                M.Tag(plan.Items.Count(i => i.State == PlanState.AlreadySet) + " already set", "#64646C"),
-                M.Tag(plan.Items.Count(i => i.State == PlanState.Guided) + " for you to do", "#64646C"),
-                M.Tag(plan.NotApplied.Count(i => i.State != PlanState.Guided) + " not applied", "#64646C"),
-                reboots.Count > 0 ? M.Tag(reboots.Count + " need a restart", "#D9A441") : null);
+                M.Tag(plan.ToApply.Count() + " will change", M.Cyletix),
+                M.Tag(plan.Items.Count(i => i.State == PlanState.AlreadySet) + " already set", M.Dim),
+                M.Tag(plan.Items.Count(i => i.State == PlanState.Guided) + " for you to do", M.Dim),
+                M.Tag(plan.NotApplied.Count(i => i.State != PlanState.Guided) + " not applied", M.Dim),
+                reboots.Count > 0 ? M.Tag(reboots.Count + " need a restart", M.Warn) : null);
             stack.Children.Add(counts);
 
             // Ticking an optional item reloads the whole page, which rebuilds the counts and the
@@ -66,11 +66,11 @@ namespace NortaLor.UI
                 var notes = new StackPanel();
                 notes.Children.Add(Ui.SectionTitle("info", "For this PC", "Advice that is not a setting."));
                 foreach (var n in plan.Notes)
-                    notes.Children.Add(M.P("· " + n, 12.5, "#CFCFD5").Mt(4));
+                    notes.Children.Add(M.P("· " + n, 12.5, M.Soft).Mt(4));
                 stack.Children.Add(M.Card(notes, 20));
             }
 
-            stack.Children.Add(M.P("Measure it: run the benchmark before and after (Benchmark page). If a change does nothing on your PC, the result says \"no measurable difference\".", 12, "#64646C").Mt(4));
+            stack.Children.Add(M.P("Measure it: run the benchmark before and after (Benchmark page). If a change does nothing on your PC, the result says \"no measurable difference\".", 12, M.Dim).Mt(4));
             return stack;
         }
 
@@ -136,7 +136,7 @@ namespace NortaLor.UI
             // alone. Say so, and offer the benchmark.
             if (App.State.Settings.LastVerdict == null && page is StackPanel sp)
                 sp.Children.Insert(1, M.Banner("Benchmark first for the best plan",
-                    "Without a benchmark Cyletix can only guess from your hardware whether the CPU or the GPU limits Fortnite.", "#D9A441",
+                    "Without a benchmark Cyletix can only guess from your hardware whether the CPU or the GPU limits Fortnite.", M.Warn,
                     Ui.Btn("BENCHMARK", "Ghost", () => s.Go("bench"))));
             return page;
         }
@@ -160,7 +160,7 @@ namespace NortaLor.UI
             if (Pages.Scanning) { stack.Children.Add(Pages.Loading()); return stack; }
 
             var miss = Catalog.FortniteMissing(App.State.Pc);
-            if (miss != null) stack.Children.Add(M.Banner("Fortnite", miss, "#D9A441"));
+            if (miss != null) stack.Children.Add(M.Banner("Fortnite", miss, M.Warn));
 
             var suggest = Core.Potato.Suggest(App.State.Pc, App.State.Settings.LastVerdict);
             var grid = Ui.Columns(12, 1, 1, 1);
@@ -172,12 +172,12 @@ namespace NortaLor.UI
                 M.Status st = M.StatusOf(lvl, out var why);
                 var p = new StackPanel();
                 p.Children.Add(M.H(
-                    new TextBlock { Text = lvl.Name.ToUpperInvariant(), FontFamily = Ui.Display, FontSize = 15, FontWeight = FontWeights.Bold, Foreground = Ui.B("#F4F4F6") },
-                    st == M.Status.On ? M.Tag("On", "#3CCB8A") : lvl.Id == suggest ? M.Tag("Suggested", "#64646C") : null));
-                p.Children.Add(M.P(lvl.Changes, 12.5, "#CFCFD5").Mt(8));
-                p.Children.Add(M.P("Helps: " + lvl.Why, 12, "#9B9BA3").Mt(8));
-                p.Children.Add(M.P("You give up: " + lvl.Tradeoff, 12, "#D9A441").Mt(8));
-                p.Children.Add(M.P("For: " + lvl.For, 12, "#9B9BA3").Mt(8));
+                    new TextBlock { Text = lvl.Name.ToUpperInvariant(), FontFamily = Ui.Display, FontSize = 15, FontWeight = FontWeights.Bold, Foreground = Ui.B(M.Ink) },
+                    st == M.Status.On ? M.Tag("On", M.Good) : lvl.Id == suggest ? M.Tag("Suggested", M.Dim) : null));
+                p.Children.Add(M.P(lvl.Changes, 12.5, M.Soft).Mt(8));
+                p.Children.Add(M.P("Helps: " + lvl.Why, 12, M.Muted).Mt(8));
+                p.Children.Add(M.P("You give up: " + lvl.Tradeoff, 12, M.Warn).Mt(8));
+                p.Children.Add(M.P("For: " + lvl.For, 12, M.Muted).Mt(8));
 
                 Button act;
                 if (st == M.Status.Locked) act = Ui.Btn("NEEDS " + Plans.Name(lvl.Plan).ToUpperInvariant(), "Ghost", () => s.Go("license"));
@@ -194,7 +194,7 @@ namespace NortaLor.UI
                 p.Children.Add(act);
                 // Locked levels already say what they need on the button, so their reason text is
                 // not repeated.
-                if (why != "" && st != M.Status.Locked) p.Children.Add(M.P(why, 11.5, "#D9A441").Mt(6));
+                if (why != "" && st != M.Status.Locked) p.Children.Add(M.P(why, 11.5, M.Warn).Mt(6));
                 var card = M.Card(p, 18);
                 card.Margin = new Thickness(0);
                 if (st == M.Status.On) card.BorderBrush = Ui.B("#5E1D26");
@@ -209,8 +209,8 @@ namespace NortaLor.UI
             // The key list is always taken from the "potato-max" level for this PC, whichever
             // level is on.
             foreach (var step in Core.Potato.Get("potato-max").Steps(App.State.Pc))
-                show.Children.Add(new TextBlock { Text = "[" + step.Path + "] " + step.Name + " = " + step.Value, FontFamily = Ui.Mono, FontSize = 11, Foreground = Ui.B("#9B9BA3") }.Mt(2));
-            show.Children.Add(M.P("Potato Clear keeps 3D resolution at 100% and textures as they are; Potato Ultra uses 50% and view distance Near. A copy of your settings file is saved before the first change.", 12, "#9B9BA3").Mt(8));
+                show.Children.Add(new TextBlock { Text = "[" + step.Path + "] " + step.Name + " = " + step.Value, FontFamily = Ui.Mono, FontSize = 11, Foreground = Ui.B(M.Muted) }.Mt(2));
+            show.Children.Add(M.P("Potato Clear keeps 3D resolution at 100% and textures as they are; Potato Ultra uses 50% and view distance Near. A copy of your settings file is saved before the first change.", 12, M.Muted).Mt(8));
             stack.Children.Add(M.Card(show, 20).Mt(12));
             return stack;
         }

@@ -40,7 +40,7 @@ namespace NortaLor.UI
                     foreach ((string key, string value) in FortniteProfile.Summary(ini))
                     {
                         Border b = M.Card(M.Stack(
-                            new TextBlock { Text = key.ToUpperInvariant(), FontFamily = Ui.Mono, FontSize = 9.5, Foreground = Ui.B("#64646C") },
+                            new TextBlock { Text = key.ToUpperInvariant(), FontFamily = Ui.Mono, FontSize = 9.5, Foreground = Ui.B(M.Dim) },
                             M.Mt(M.Strong(value, 13), 4)), 12);
                         b.Margin = new Thickness(0, 0, 8, 8);
                         b.MinWidth = 150;
@@ -64,7 +64,7 @@ namespace NortaLor.UI
                 fortniteList.Where(o => !o.IsGuided), Refresh), 12));
             page.Children.Add(M.Group("In Fortnite, the launcher or the driver panel", "Cyletix cannot (or may not) change these for you. Steps are shown only for your hardware.",
                 fortniteList.Where(o => o.IsGuided), Refresh));
-            page.Children.Add(M.Mt(M.P("For the lowest settings in one click, use Potato Builds.", 12, "#64646C"), 2));
+            page.Children.Add(M.Mt(M.P("For the lowest settings in one click, use Potato Builds.", 12, M.Dim), 2));
             return page;
         }
 
@@ -118,10 +118,10 @@ namespace NortaLor.UI
                 bool active = its.All(o => App.State.Journal.IsApplied(o.Id) || App.State.Engine.IsInPlace(o, App.State.Pc));
                 StackPanel c = new StackPanel();
                 c.Children.Add(M.H(
-                    new TextBlock { Text = preset.Name.ToUpperInvariant(), FontFamily = Ui.Display, FontSize = 14.5, FontWeight = System.Windows.FontWeights.Bold, Foreground = Ui.B("#F4F4F6") },
-                    active ? M.Tag("Active", "#3CCB8A") : null));
-                c.Children.Add(M.Mt(M.P(preset.Description, 12.5, "#CFCFD5"), 6));
-                c.Children.Add(M.Mt(M.P(String.Join(" · ", its.Select(o => o.Name)), 11.5, "#64646C"), 6));
+                    new TextBlock { Text = preset.Name.ToUpperInvariant(), FontFamily = Ui.Display, FontSize = 14.5, FontWeight = System.Windows.FontWeights.Bold, Foreground = Ui.B(M.Ink) },
+                    active ? M.Tag("Active", M.Good) : null));
+                c.Children.Add(M.Mt(M.P(preset.Description, 12.5, M.Soft), 6));
+                c.Children.Add(M.Mt(M.P(String.Join(" · ", its.Select(o => o.Name)), 11.5, M.Dim), 6));
                 // Options that do not fit this PC are left out of the apply list but still listed
                 // by name above, so a preset can be applied while some of its named options are
                 // skipped.

@@ -69,14 +69,14 @@ namespace NortaLor.UI
             // shown.
             if (Host.RenderMode)
             {
-                shell.SetStatus("SAMPLE DATA · SCREENSHOT MODE", "#9B9BA3");
+                shell.SetStatus("SAMPLE DATA · SCREENSHOT MODE", M.Muted);
                 return;
             }
             // The restart marker is appended to the plan name and the whole text is upper-cased,
             // e.g. "PRO · RESTART NEEDED".
             var pending = App.State.Journal.PendingRestart.Count > 0;
             shell.SetStatus((Plans.Name(App.State.Plan) + (pending ? " · RESTART NEEDED" : "")).ToUpperInvariant(),
-                App.State.Plan == Plan.Free ? "#9B9BA3" : "#E0243C",
+                App.State.Plan == Plan.Free ? M.Muted : M.Cyletix,
                 App.LicenseService.Describe());
         }
 
@@ -92,7 +92,7 @@ namespace NortaLor.UI
 
         public static FrameworkElement Loading() => M.Card(M.Stack(
             M.Strong("Reading your PC…", 14),
-            M.Mt(M.P("Windows, CPU, GPU, memory, display and Fortnite. This takes a few seconds the first time; nothing is changed.", 12.5, "#9B9BA3"), 6)), 18);
+            M.Mt(M.P("Windows, CPU, GPU, memory, display and Fortnite. This takes a few seconds the first time; nothing is changed.", 12.5, M.Muted), 6)), 18);
 
         static FrameworkElement Home(Shell s)
         {
@@ -105,20 +105,20 @@ namespace NortaLor.UI
             // string.
             if (Update != null)
                 page.Children.Add(M.Banner("Update available: " + Update.Version, (Update.Notes ?? "").Split('\n').FirstOrDefault() ?? "",
-                    "#E0243C", Ui.Btn("SEE UPDATE", "Primary", () => s.Go("license"))));
+                    M.Cyletix, Ui.Btn("SEE UPDATE", "Primary", () => s.Go("license"))));
 
             // Waits for the scan to finish so the legacy count is final, and stays hidden once
             // LegacyChecked is set.
             if (!Scanning && App.State.Legacy.Count > 0 && !App.State.Settings.LegacyChecked)
                 page.Children.Add(M.Banner("Changes from NortaLor 8 / 9 found",
                     App.State.Legacy.Count + " settings changed by the old version are still on this PC (some of them, like Memory Integrity off, are no longer offered). You can put them all back.",
-                    "#D9A441", Ui.Btn("REVIEW", "Ghost", () => s.Go("changes"))));
+                    M.Warn, Ui.Btn("REVIEW", "Ghost", () => s.Go("changes"))));
 
             // Shown even while scanning. An id with no matching Engine entry is listed by its raw
             // id.
             if (App.State.Journal.PendingRestart.Count > 0)
                 page.Children.Add(M.Banner("Restart needed", "Restart Windows to finish: " +
-                    string.Join(", ", App.State.Journal.PendingRestart.Select(id => Engine.Find(id)?.Name ?? id)) + ".", "#D9A441"));
+                    string.Join(", ", App.State.Journal.PendingRestart.Select(id => Engine.Find(id)?.Name ?? id)) + ".", M.Warn));
 
             // Every card below reads App.State.Pc, so while scanning only the banners and the
             // loading card are shown.
@@ -162,9 +162,9 @@ namespace NortaLor.UI
             var verdict = App.State.Settings.LastVerdict;
             var scan = new StackPanel();
             scan.Children.Add(Ui.SectionTitle("scan", "What Cyletix found", "Measured on this PC. Hardware facts settings cannot change are shown as advice."));
-            scan.Children.Add(M.Mt(M.P(verdict != null ? "Last benchmark: " + verdict.Text : "No benchmark yet. Run one to see whether your CPU or your GPU limits Fortnite: the modes use the answer.", 12.5, "#CFCFD5"), 0));
-            if (pc.DisplayMaxHz > pc.DisplayHz) scan.Children.Add(M.Mt(M.P("Your monitor runs at " + pc.DisplayHz + " Hz but supports " + pc.DisplayMaxHz + " Hz.", 12.5, "#D9A441"), 6));
-            foreach (var a in advice) scan.Children.Add(M.Mt(M.P(a, 12.5, "#CFCFD5"), 6));
+            scan.Children.Add(M.Mt(M.P(verdict != null ? "Last benchmark: " + verdict.Text : "No benchmark yet. Run one to see whether your CPU or your GPU limits Fortnite: the modes use the answer.", 12.5, M.Soft), 0));
+            if (pc.DisplayMaxHz > pc.DisplayHz) scan.Children.Add(M.Mt(M.P("Your monitor runs at " + pc.DisplayHz + " Hz but supports " + pc.DisplayMaxHz + " Hz.", 12.5, M.Warn), 6));
+            foreach (var a in advice) scan.Children.Add(M.Mt(M.P(a, 12.5, M.Soft), 6));
             page.Children.Add(M.Mt(M.Card(scan, 20), 12));
 
             var modes = Ui.Columns(12, 1, 1, 1);
@@ -176,7 +176,7 @@ namespace NortaLor.UI
             // Singular or plural wording, e.g. 1 gives "1 change", 3 gives "3 changes".
             var n = App.State.Journal.Applied.Count;
             page.Children.Add(M.Mt(M.P(n == 0 ? "Cyletix has not changed anything on this PC yet." :
-                n + " change" + (n == 1 ? "" : "s") + " by Cyletix are active. See them, with the value before each one, in Changes & Restore.", 12.5, "#9B9BA3"), 4));
+                n + " change" + (n == 1 ? "" : "s") + " by Cyletix are active. See them, with the value before each one, in Changes & Restore.", 12.5, M.Muted), 4));
             return page;
         }
 
@@ -198,10 +198,10 @@ namespace NortaLor.UI
         static FrameworkElement Fact(string icon, string label, string value, string sub)
         {
             var s = new StackPanel();
-            s.Children.Add(M.H(Ui.Icon(icon, 14, "#64646C"), new TextBlock
-            { Text = label.ToUpperInvariant(), FontFamily = Ui.Mono, FontSize = 10, Foreground = Ui.B("#64646C"), VerticalAlignment = VerticalAlignment.Center }));
-            s.Children.Add(M.Mt(new TextBlock { Text = value, FontSize = 14.5, FontWeight = FontWeights.SemiBold, Foreground = Ui.B("#F4F4F6"), TextTrimming = TextTrimming.CharacterEllipsis, ToolTip = value }, 8));
-            s.Children.Add(M.Mt(M.P(sub, 11.5, "#9B9BA3"), 3));
+            s.Children.Add(M.H(Ui.Icon(icon, 14, M.Dim), new TextBlock
+            { Text = label.ToUpperInvariant(), FontFamily = Ui.Mono, FontSize = 10, Foreground = Ui.B(M.Dim), VerticalAlignment = VerticalAlignment.Center }));
+            s.Children.Add(M.Mt(new TextBlock { Text = value, FontSize = 14.5, FontWeight = FontWeights.SemiBold, Foreground = Ui.B(M.Ink), TextTrimming = TextTrimming.CharacterEllipsis, ToolTip = value }, 8));
+            s.Children.Add(M.Mt(M.P(sub, 11.5, M.Muted), 3));
             var c = M.Card(s, 16);
             c.Margin = new Thickness(0);
             c.MinHeight = 96;
@@ -217,9 +217,9 @@ namespace NortaLor.UI
             var s = new StackPanel();
             bool active = App.State.Journal.Modes.Any(m => m.Mode == mode) ||
                 (mode == "potato" && Core.Potato.Levels.Any(l => App.State.Journal.IsApplied(l.Id)));
-            s.Children.Add(M.H(new TextBlock { Text = title, FontFamily = Ui.Display, FontSize = 15, FontWeight = FontWeights.Bold, Foreground = Ui.B("#F4F4F6") },
-                active ? M.Tag("Active", "#3CCB8A") : (App.State.Plan < need ? M.Tag(Plans.Name(need), "#64646C") : null)));
-            s.Children.Add(M.Mt(M.P(text, 12.5, "#9B9BA3"), 8));
+            s.Children.Add(M.H(new TextBlock { Text = title, FontFamily = Ui.Display, FontSize = 15, FontWeight = FontWeights.Bold, Foreground = Ui.B(M.Ink) },
+                active ? M.Tag("Active", M.Good) : (App.State.Plan < need ? M.Tag(Plans.Name(need), M.Dim) : null)));
+            s.Children.Add(M.Mt(M.P(text, 12.5, M.Muted), 8));
             // Locked cards still open their page, with a ghost button, so the user can read what
             // the mode does.
             var b = Ui.Btn(App.State.Plan < need ? "SEE WHAT IT DOES" : "OPEN", App.State.Plan < need ? "Ghost" : "Primary", () => Shell.Current.Go(page));

@@ -37,7 +37,7 @@ namespace NortaLor.UI
             {
                 root.Children.Add(M.Banner("NortaLor Pro",
                     "These tools are included in NortaLor Pro (the Pro or Ascendant key / role). " +
-                    "Everything below shows what they do; using them needs Pro.", "#E0243C",
+                    "Everything below shows what they do; using them needs Pro.", M.Cyletix,
                     Ui.Btn("UNLOCK", "Ghost", () => s.Go("license"))));
             }
 
@@ -88,7 +88,7 @@ namespace NortaLor.UI
                 box.Children.Add(start);
                 var last = State.Bench.Tests.LastOrDefault(x => x.Status == "done");
                 if (last != null)
-                    box.Children.Add(M.Mt(M.P("Last test, " + (Engine.Find(last.OptId)?.Name ?? last.OptId) + ": " + last.Result, 12.5, "#CFCFD5"), 12));
+                    box.Children.Add(M.Mt(M.P("Last test, " + (Engine.Find(last.OptId)?.Name ?? last.OptId) + ": " + last.Result, 12.5, M.Soft), 12));
                 return M.Card(box, 20);
             }
 
@@ -101,7 +101,7 @@ namespace NortaLor.UI
             var after = State.Bench.Runs.Where(r => r.Group == grp && r.Label == "After" && r.Usable).ToList();
 
             box.Children.Add(M.Strong("Testing: " + opt?.Name, 14));
-            box.Children.Add(M.Mt(M.P("Step 1: " + before.Count + " / 3 runs before.  Step 2: apply.  Step 3: " + after.Count + " / 3 runs after.", 12.5, "#CFCFD5"), 6));
+            box.Children.Add(M.Mt(M.P("Step 1: " + before.Count + " / 3 runs before.  Step 2: apply.  Step 3: " + after.Count + " / 3 runs after.", 12.5, M.Soft), 6));
 
             var row = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
             if (t.Status == "before")
@@ -132,7 +132,7 @@ namespace NortaLor.UI
                     // Comparison starts after a single after-run, even though three are asked for,
                     // so the summary can be shown early and updates with each run.
                     var cmp = Bench.Compare(before, after);
-                    box.Children.Add(M.Mt(M.P(cmp.Summary, 13, cmp.Comparable ?"#F4F4F6" : "#D9A441"), 10));
+                    box.Children.Add(M.Mt(M.P(cmp.Summary, 13, cmp.Comparable ?M.Ink : M.Warn), 10));
                     var keep = Ui.Btn("KEEP IT", "Ghost", () =>
                     {
                         t.Status = "done"; t.Result = "kept. " + cmp.Summary;
@@ -224,10 +224,10 @@ namespace NortaLor.UI
                 "Facts that matter for Fortnite and that no setting can change, read from this PC."));
             foreach (var f in hw)
             {
-                var col = f.Level == HardwareCheck.Level.Fix ? "#D9A441" : f.Level == HardwareCheck.Level.Good ? "#3CCB8A" : "#64646C";
+                var col = f.Level == HardwareCheck.Level.Fix ? M.Warn : f.Level == HardwareCheck.Level.Good ? M.Good : M.Dim;
                 box.Children.Add(M.Mt(M.Stack(
                     M.H(M.Tag(f.Level == HardwareCheck.Level.Fix ? "Fix" : f.Level == HardwareCheck.Level.Good ? "Good" : "Info", col), M.Strong(f.Title, 13)),
-                    M.Mt(M.P(f.Text, 12, "#9B9BA3"), 3)), 10));
+                    M.Mt(M.P(f.Text, 12, M.Muted), 3)), 10));
             }
             return M.Card(box, 20);
         }
@@ -267,7 +267,7 @@ namespace NortaLor.UI
                 DockPanel.SetDock(btns, System.Windows.Controls.Dock.Right);
                 row.Children.Add(btns);
                 row.Children.Add(M.Stack(M.Strong(p.name, 13), M.Mt(M.P(p.saved.ToString("d MMM HH:mm") + " · " +
-                    string.Join(" · ", p.changed.Take(5).Select(c => c.setting + " " + c.value)), 11.5, "#9B9BA3"), 2)));
+                    string.Join(" · ", p.changed.Take(5).Select(c => c.setting + " " + c.value)), 11.5, M.Muted), 2)));
                 box.Children.Add(row);
             }
             return M.Card(box, 20);
@@ -309,8 +309,8 @@ namespace NortaLor.UI
                 DockPanel.SetDock(t, System.Windows.Controls.Dock.Right);
                 row.Children.Add(t);
                 row.Children.Add(M.Stack(
-                    M.H(M.Strong(e.Name, 13), e.Publisher != "" ? M.Tag(e.Publisher, "#64646C") : null),
-                    M.Mt(new TextBlock { Text = e.Command, FontFamily = Ui.Mono, FontSize = 10.5, Foreground = Ui.B("#64646C"),
+                    M.H(M.Strong(e.Name, 13), e.Publisher != "" ? M.Tag(e.Publisher, M.Dim) : null),
+                    M.Mt(new TextBlock { Text = e.Command, FontFamily = Ui.Mono, FontSize = 10.5, Foreground = Ui.B(M.Dim),
                         TextTrimming = TextTrimming.CharacterEllipsis }, 2)));
                 box.Children.Add(row);
             }
@@ -342,13 +342,13 @@ namespace NortaLor.UI
                 foreach (var s in regions.OrderBy(x => x.Reachable ? x.Avg : 9999))
                     box.Children.Add(M.Mt(M.P(s.Name.PadRight(12) +
                         (s.Reachable ? s.Avg.ToString("0") + " ms · jitter " + s.Jitter.ToString("0.0") + " ms · loss " + s.LossPct.ToString("0") + "%" : "no reply"),
-                        12, "#CFCFD5"), 4));
+                        12, M.Soft), 4));
             }
             if (bloat != null)
             {
                 box.Children.Add(M.Mt(M.Stack(
-                    M.H(M.Tag("Grade " + bloat.Value.grade, bloat.Value.grade.StartsWith("A") ? "#3CCB8A" : "#D9A441")),
-                    M.Mt(M.P(bloat.Value.text, 12.5, "#CFCFD5"), 4)), 10));
+                    M.H(M.Tag("Grade " + bloat.Value.grade, bloat.Value.grade.StartsWith("A") ? M.Good : M.Warn)),
+                    M.Mt(M.P(bloat.Value.text, 12.5, M.Soft), 4)), 10));
             }
             return M.Card(box, 20);
         }
