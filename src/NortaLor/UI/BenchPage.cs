@@ -32,7 +32,7 @@ namespace NortaLor.UI
             // Free plan keeps only the newest run of the series. Skip(Count-1) leaves the last
             // item of the ascending-by-time list, and Max(0, ...) keeps Skip non-negative when the
             // series is empty, so an empty side stays empty.
-            if (!App.State.Has(Plan.Pro)) rows = rows.Skip(System.Math.Max(0, rows.Count - 1)).ToList();
+            if (!App.State.Has(Plan.Pro)) rows = rows.Skip(Math.Max(0, rows.Count - 1)).ToList();
             return rows;
         }
 

@@ -20,7 +20,7 @@ namespace NortaLor.UI
             // Line height is 1.5 times the font size, for example 12.5 gives 18.75.
             var t = Ui.T(text, size, color); t.LineHeight = size * 1.5; return t;
         }
-        public static TextBlock Strong(string text, double size = 14) => Ui.T(text, size, Ink, System.Windows.FontWeights.SemiBold);
+        public static TextBlock Strong(string text, double size = 14) => Ui.T(text, size, Ink, FontWeights.SemiBold);
         /// <summary>
         /// Only the top margin is replaced; the other three sides are kept.
         /// </summary>
@@ -48,7 +48,7 @@ namespace NortaLor.UI
             return new Border { CornerRadius = new CornerRadius(4), Padding = new Thickness(7, 2, 7, 2), BorderThickness = new Thickness(1),
                 BorderBrush = Ui.B(color == Dim ? "#2E2E33" : color), Background = Ui.B(color == Dim ? "#16161A" : "#14" + color.TrimStart('#')),
                 VerticalAlignment = VerticalAlignment.Center,
-                Child = new TextBlock { Text = text.ToUpperInvariant(), FontSize = 9.5, FontFamily = Ui.Mono, FontWeight = System.Windows.FontWeights.SemiBold,
+                Child = new TextBlock { Text = text.ToUpperInvariant(), FontSize = 9.5, FontFamily = Ui.Mono, FontWeight = FontWeights.SemiBold,
                     Foreground = Ui.B(color == Dim ? Soft : color) } };
         }
 
@@ -158,7 +158,7 @@ namespace NortaLor.UI
             var left = new StackPanel();
             var nameLine = new WrapPanel();
             // A row that cannot be applied here, Locked or NotForPc, dims its name.
-            nameLine.Children.Add(new TextBlock { Text = o.Name, FontSize = 14, FontWeight = System.Windows.FontWeights.SemiBold,
+            nameLine.Children.Add(new TextBlock { Text = o.Name, FontSize = 14, FontWeight = FontWeights.SemiBold,
                 Foreground = Ui.B(status == Status.NotForPc || status == Status.Locked ? Muted : Ink), Margin = new Thickness(0, 0, 10, 4), VerticalAlignment = VerticalAlignment.Center });
             var chip = Chip(status); chip.Margin = new Thickness(0, 0, 0, 4); nameLine.Children.Add(chip);
             left.Children.Add(nameLine);
@@ -181,7 +181,7 @@ namespace NortaLor.UI
                 // Null or empty fields add nothing, so optional sections simply disappear.
                 if (string.IsNullOrEmpty(text)) return;
                 var p = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12.5, LineHeight = 19, Margin = new Thickness(0, 4, 0, 0) };
-                p.Inlines.Add(new Run(label + "  ") { Foreground = Ui.B(Dim), FontWeight = System.Windows.FontWeights.SemiBold });
+                p.Inlines.Add(new Run(label + "  ") { Foreground = Ui.B(Dim), FontWeight = FontWeights.SemiBold });
                 p.Inlines.Add(new Run(text) { Foreground = Ui.B(Soft) });
                 details.Children.Add(p);
             }
@@ -215,7 +215,7 @@ namespace NortaLor.UI
             left.Children.Add(details);
 
             var more = new TextBlock { Text = details.Visibility == Visibility.Visible ? "Less" : "Details", FontSize = 12, Foreground = Ui.B(Muted),
-                Cursor = System.Windows.Input.Cursors.Hand, Margin = new Thickness(0, 6, 0, 0), TextDecorations = System.Windows.TextDecorations.Underline };
+                Cursor = System.Windows.Input.Cursors.Hand, Margin = new Thickness(0, 6, 0, 0), TextDecorations = TextDecorations.Underline };
             void ToggleDetails(object s, System.Windows.Input.MouseButtonEventArgs e)
             {
                 var show = details.Visibility != Visibility.Visible;
@@ -358,7 +358,7 @@ namespace NortaLor.UI
                 body.Children.Add(Mt(P("Start Fortnite to use the new settings. If you change graphics in Fortnite later, Fortnite's own values win.", 12), 8));
 
             var ok = Ui.Btn("OK", "Primary", () => Shell.Current.CloseDialog());
-            ok.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+            ok.HorizontalAlignment = HorizontalAlignment.Right;
             ok.Margin = new Thickness(0, 18, 0, 0);
             body.Children.Add(ok);
             Shell.Current.ShowDialog(body, 560, true);

@@ -18,10 +18,10 @@ namespace NortaLor.UI
         private static void Refresh()
         {
             Pages.Chrome();
-            Cyletix.Kit.Shell.Current.Reload();
+            Shell.Current.Reload();
         }
 
-        public static System.Windows.FrameworkElement Fortnite(Cyletix.Kit.Shell s)
+        public static System.Windows.FrameworkElement Fortnite(Shell s)
         {
             StackPanel page = new StackPanel();
             page.Children.Add(Ui.Header("Fortnite first", "Fortnite", "Fortnite's own settings are the biggest lever for FPS and latency. Cyletix edits only GameUserSettings.ini (with Fortnite closed) and keeps a copy of it."));
@@ -82,7 +82,7 @@ namespace NortaLor.UI
             (Area.Maintenance, "Clean-up", "Disk space only. No effect on FPS."),
         };
 
-        public static System.Windows.FrameworkElement All(Cyletix.Kit.Shell s)
+        public static System.Windows.FrameworkElement All(Shell s)
         {
             StackPanel page = new StackPanel();
             page.Children.Add(Ui.Header("Windows and drivers", "Optimizations", "Each item says what it changes, what it is good for, who it is for and what it costs. Items for other hardware are shown as not for this PC, never applied."));
@@ -101,7 +101,7 @@ namespace NortaLor.UI
             return page;
         }
 
-        public static System.Windows.FrameworkElement Customization(Cyletix.Kit.Shell s)
+        public static System.Windows.FrameworkElement Customization(Shell s)
         {
             StackPanel page = new StackPanel();
             page.Children.Add(Ui.Header("Appearance", "Windows Customization", "How Windows looks: theme, accent colour, taskbar, transparency, animations. Appearance only: none of this changes FPS, and undo gives back your own look."));
@@ -118,7 +118,7 @@ namespace NortaLor.UI
                 bool active = its.All(o => App.State.Journal.IsApplied(o.Id) || App.State.Engine.IsInPlace(o, App.State.Pc));
                 StackPanel c = new StackPanel();
                 c.Children.Add(M.H(
-                    new TextBlock { Text = preset.Name.ToUpperInvariant(), FontFamily = Ui.Display, FontSize = 14.5, FontWeight = System.Windows.FontWeights.Bold, Foreground = Ui.B(M.Ink) },
+                    new TextBlock { Text = preset.Name.ToUpperInvariant(), FontFamily = Ui.Display, FontSize = 14.5, FontWeight = FontWeights.Bold, Foreground = Ui.B(M.Ink) },
                     active ? M.Tag("Active", M.Good) : null));
                 c.Children.Add(M.Mt(M.P(preset.Description, 12.5, M.Soft), 6));
                 c.Children.Add(M.Mt(M.P(String.Join(" · ", its.Select(o => o.Name)), 11.5, M.Dim), 6));
@@ -131,7 +131,7 @@ namespace NortaLor.UI
                 // An active preset keeps its card but the button is disabled, so it cannot be
                 // applied twice.
                 go.IsEnabled = !active;
-                go.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+                go.HorizontalAlignment = HorizontalAlignment.Left;
                 go.Margin = new Thickness(0, 12, 0, 0);
                 c.Children.Add(go);
                 Border border = M.Card(c, 18);
@@ -156,7 +156,7 @@ namespace NortaLor.UI
                     p => ids.Select(id => App.State.Engine.Restore(id, App.State.Pc)).ToList(),
                     res => { M.ShowResults("Your look is back", res); Refresh(); });
             }, "restore");
-            restore.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            restore.HorizontalAlignment = HorizontalAlignment.Left;
             page.Children.Add(restore);
 
             page.Children.Add(M.Mt(M.Group("Individual options", "Each one can be switched on and off on its own.", Core.Customization.Options, Refresh), 14));

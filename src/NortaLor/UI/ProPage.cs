@@ -84,7 +84,7 @@ namespace NortaLor.UI
                             State.SaveBench(); Refresh();
                         }), "play");
                 start.IsEnabled = pro && candidates.Count > 0;
-                start.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+                start.HorizontalAlignment = HorizontalAlignment.Left;
                 box.Children.Add(start);
                 var last = State.Bench.Tests.LastOrDefault(x => x.Status == "done");
                 if (last != null)
@@ -167,7 +167,7 @@ namespace NortaLor.UI
             { State.Settings.SessionOn = v; State.SaveSettings(); Refresh(); });
             toggle.IsEnabled = pro;
             var head = new DockPanel();
-            DockPanel.SetDock(toggle, System.Windows.Controls.Dock.Right);
+            DockPanel.SetDock(toggle, Dock.Right);
             head.Children.Add(toggle);
             head.Children.Add(Ui.SectionTitle("play", "Game Session",
                 "When Fortnite starts, the apps you pick are closed; when it ends they open again. " +
@@ -181,10 +181,10 @@ namespace NortaLor.UI
                 var line = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };
                 var del = Ui.IconBtn("trash", "Remove", () =>
                 { State.Settings.SessionApps.Remove(app); State.SaveSettings(); Refresh(); }, true);
-                DockPanel.SetDock(del, System.Windows.Controls.Dock.Right);
+                DockPanel.SetDock(del, Dock.Right);
                 line.Children.Add(del);
                 var re = Ui.Check("Reopen after", app.Reopen, v => { app.Reopen = v; State.SaveSettings(); });
-                DockPanel.SetDock(re, System.Windows.Controls.Dock.Right);
+                DockPanel.SetDock(re, Dock.Right);
                 re.Margin = new Thickness(0, 0, 12, 0);
                 line.Children.Add(re);
                 line.Children.Add(M.Strong(app.Process, 13));
@@ -207,7 +207,7 @@ namespace NortaLor.UI
                     });
             }, "plus");
             add.IsEnabled = pro;
-            add.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            add.HorizontalAlignment = HorizontalAlignment.Left;
             add.Margin = new Thickness(0, 10, 0, 0);
             box.Children.Add(add);
             return M.Card(box, 20);
@@ -249,7 +249,7 @@ namespace NortaLor.UI
             // Saving needs Pro and an installed Fortnite; a non-null FortniteMissing result means
             // the settings file cannot be read.
             save.IsEnabled = pro && Catalog.FortniteMissing(State.Pc) == null;
-            save.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            save.HorizontalAlignment = HorizontalAlignment.Left;
             box.Children.Add(save);
 
             foreach (var p in FortniteProfiles.List())
@@ -264,7 +264,7 @@ namespace NortaLor.UI
                         catch (Exception e) { Host.Toast(e.Message, true); }
                     }),
                     Ui.IconBtn("trash", "Delete", () => { FortniteProfiles.Delete(p.name); Refresh(); }, true));
-                DockPanel.SetDock(btns, System.Windows.Controls.Dock.Right);
+                DockPanel.SetDock(btns, Dock.Right);
                 row.Children.Add(btns);
                 row.Children.Add(M.Stack(M.Strong(p.name, 13), M.Mt(M.P(p.saved.ToString("d MMM HH:mm") + " · " +
                     string.Join(" · ", p.changed.Take(5).Select(c => c.setting + " " + c.value)), 11.5, M.Muted), 2)));
@@ -286,7 +286,7 @@ namespace NortaLor.UI
                 // until a switch change reloads it; it is not refreshed when the page is rebuilt
                 // otherwise.
                 var list = Ui.Btn("LIST STARTUP APPS", "Ghost", () => { startup = StartupApps.List(); Refresh(); }, "list");
-                list.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+                list.HorizontalAlignment = HorizontalAlignment.Left;
                 box.Children.Add(list);
                 return M.Card(box, 20);
             }
@@ -306,7 +306,7 @@ namespace NortaLor.UI
                             startup = StartupApps.List(); Refresh(); });
                 });
                 t.IsEnabled = pro;
-                DockPanel.SetDock(t, System.Windows.Controls.Dock.Right);
+                DockPanel.SetDock(t, Dock.Right);
                 row.Children.Add(t);
                 row.Children.Add(M.Stack(
                     M.H(M.Strong(e.Name, 13), e.Publisher != "" ? M.Tag(e.Publisher, M.Dim) : null),
