@@ -85,18 +85,18 @@ namespace Cyletix.Kit
             var path = new Path
             {
                 Width = 26, Height = 26, Stroke = Ui.B("#FF2D4B"), StrokeThickness = 3,
-                StrokeStartLineCap = System.Windows.Media.PenLineCap.Round,
-                StrokeEndLineCap = System.Windows.Media.PenLineCap.Round,
+                StrokeStartLineCap = PenLineCap.Round,
+                StrokeEndLineCap = PenLineCap.Round,
                 Data = Geometry.Parse("M13,2 A11,11 0 1 1 2,13"),
                 Effect = Ui.Glow("#FF2D4B", 10, 0.7)
             };
             // Rotates about 13,13, the centre of the 26x26 arc.
-            var rot = new System.Windows.Media.RotateTransform(0, 13, 13);
+            var rot = new RotateTransform(0, 13, 13);
             path.RenderTransform = rot;
             if (!Ui.NoAnimations)
-                rot.BeginAnimation(System.Windows.Media.RotateTransform.AngleProperty,
+                rot.BeginAnimation(RotateTransform.AngleProperty,
                     new DoubleAnimation(0, 360, TimeSpan.FromSeconds(0.9))
-                    { RepeatBehavior = System.Windows.Media.Animation.RepeatBehavior.Forever });
+                    { RepeatBehavior = RepeatBehavior.Forever });
             return path;
         }
     }

@@ -21,7 +21,7 @@ namespace Cyletix.Kit
         public static Border Stat(string label, string value, string sub = null, string color = "#F2F4FA", string icon = null)
         {
             var stack = new StackPanel();
-            var head = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            var head = new StackPanel { Orientation = Orientation.Horizontal };
             if (icon != null)
             {
                 var ic = Ui.Icon(icon, 13, "#7B8499");
@@ -101,18 +101,18 @@ namespace Cyletix.Kit
                 double v = min + (max - min) * g / 3.0, y = Y(v);
                 c.Children.Add(new Line { X1 = padL, X2 = width, Y1 = y, Y2 = y, Stroke = Ui.B("#141A2A"), StrokeThickness = 1 });
                 var t = new TextBlock { Text = fmt(v), FontFamily = Ui.Mono, FontSize = 9.5, Foreground = Ui.B("#565F7A"),
-                    Width = padL - 8, TextAlignment = System.Windows.TextAlignment.Right };
+                    Width = padL - 8, TextAlignment = TextAlignment.Right };
                 Canvas.SetLeft(t, 0); Canvas.SetTop(t, y - 7);
                 c.Children.Add(t);
             }
 
             // Ui.P turns the colour string into a form ColorConverter accepts; the parsed colour
             // also feeds the gradient alpha values.
-            var col = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(Ui.P(color));
+            var col = (Color)ColorConverter.ConvertFromString(Ui.P(color));
             var pl = new Polyline { Stroke = new SolidColorBrush(col), StrokeThickness = 2.2,
                 StrokeLineJoin = PenLineJoin.Round, Effect = Ui.Glow(color, 10, 0.5) };
             var fillPts = new Polygon { Fill = new LinearGradientBrush(
-                System.Windows.Media.Color.FromArgb(70, col.R, col.G, col.B), System.Windows.Media.Color.FromArgb(0, col.R, col.G, col.B), 90) };
+                Color.FromArgb(70, col.R, col.G, col.B), Color.FromArgb(0, col.R, col.G, col.B), 90) };
             // The fill polygon is closed by dropping to the baseline at the first and last x.
             fillPts.Points.Add(new Point(X(0), padT + h));
             for (int i = 0; i < values.Count; i++)
@@ -174,7 +174,7 @@ namespace Cyletix.Kit
             var track = new Grid { Height = 6, Margin = new Thickness(0, 6, 0, 0) };
             track.Children.Add(new Border { CornerRadius = new CornerRadius(3), Background = Ui.B("#141A2A") });
             var fill = new Border { CornerRadius = new CornerRadius(3), Background = Ui.B(color),
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Effect = Ui.Glow(color, 8, 0.6) };
+                HorizontalAlignment = HorizontalAlignment.Left, Effect = Ui.Glow(color, 8, 0.6) };
             // Width is applied on every resize; a nonzero fraction keeps at least 6px so a small
             // value stays visible as a rounded cap.
             track.SizeChanged += (s, e) => fill.Width = Math.Max(fraction > 0 ? 6 : 0, e.NewSize.Width * fraction);
@@ -210,18 +210,18 @@ namespace Cyletix.Kit
                 // Past half a turn the large-arc flag must be set or WPF takes the short way
                 // round.
                 fig.Segments.Add(new ArcSegment(end, new Size(r, r), 0, fraction > 0.5,
-                    System.Windows.Media.SweepDirection.Clockwise, true));
+                    SweepDirection.Clockwise, true));
                 var geo = new PathGeometry();
                 geo.Figures.Add(fig);
                 arc.Data = geo;
                 g.Children.Add(arc);
             }
-            var inner = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+            var inner = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
             inner.Children.Add(new TextBlock { Text = center, FontFamily = Ui.Display, FontWeight = FontWeights.Bold,
-                FontSize = size * 0.22, Foreground = Brushes.White, HorizontalAlignment = System.Windows.HorizontalAlignment.Center });
+                FontSize = size * 0.22, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center });
             if (sub != null)
                 inner.Children.Add(new TextBlock { Text = sub, FontFamily = Ui.Mono, FontSize = 10,
-                    Foreground = Ui.B("#7B8499"), HorizontalAlignment = System.Windows.HorizontalAlignment.Center });
+                    Foreground = Ui.B("#7B8499"), HorizontalAlignment = HorizontalAlignment.Center });
             g.Children.Add(inner);
             return g;
         }

@@ -159,7 +159,7 @@ namespace Cyletix.Kit
             // Keeps pumping for about 600 ms at Background priority, in 15 ms steps, so the
             // remaining queued UI work finishes before the capture.
             var end = DateTime.Now.AddMilliseconds(600);
-            while (DateTime.Now < end) { System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.Background); System.Threading.Thread.Sleep(15); }
+            while (DateTime.Now < end) { System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.Background); Thread.Sleep(15); }
             el.UpdateLayout();
             // 96 DPI gives a bitmap of exactly w by h pixels, e.g. 1240x800 for the main window.
             var rtb = new RenderTargetBitmap(w, h, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);

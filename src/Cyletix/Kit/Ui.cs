@@ -13,9 +13,9 @@ namespace Cyletix.Kit
         /// <summary>
         /// Display is not readonly. Reassigning it affects only elements created afterwards.
         /// </summary>
-        public static System.Windows.Media.FontFamily Display = new System.Windows.Media.FontFamily("Bahnschrift, Segoe UI");
-        public static readonly System.Windows.Media.FontFamily Body = new System.Windows.Media.FontFamily("Segoe UI");
-        public static readonly System.Windows.Media.FontFamily Mono = new System.Windows.Media.FontFamily("Consolas");
+        public static FontFamily Display = new FontFamily("Bahnschrift, Segoe UI");
+        public static readonly FontFamily Body = new FontFamily("Segoe UI");
+        public static readonly FontFamily Mono = new FontFamily("Consolas");
         /// <summary>Text colours by role, as the canonical hex values Palette maps.</summary>
         public const string Text = "#F2F4FA", Muted = "#8A93AD", Faint = "#565F7A", Faint2 = "#7B8499",
             Good = "#2BF5A0", Bad = "#FF6B78", Acc = "#FF2D4B", Warn = "#D9A441";
@@ -73,7 +73,7 @@ namespace Cyletix.Kit
 
         public static Border Card(UIElement child, double pad = 20)
         {
-            var b = new Border
+            return new Border
             {
                 Background = Res("CardGrad"),
                 BorderBrush = Res("Line"),
@@ -82,54 +82,53 @@ namespace Cyletix.Kit
                 Padding = new Thickness(pad),
                 Child = child
             };
-            return b;
         }
 
         // Buttons ---------------------------------------------------------
-        public static System.Windows.Controls.Button Btn(string text, string style, Action click, string glyph = null)
+        public static Button Btn(string text, string style, Action click, string glyph = null)
         {
             object content = text;
             if (glyph != null)
             {
-                var sp = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+                var sp = new StackPanel { Orientation = Orientation.Horizontal };
                 var ic = Icon(glyph, 14);
                 ic.Margin = new Thickness(0, 0, 8, 0);
                 sp.Children.Add(ic);
                 sp.Children.Add(new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center });
                 content = sp;
             }
-            var btn = new System.Windows.Controls.Button { Content = content, Style = Style(style) };
+            var btn = new Button { Content = content, Style = Style(style) };
             // Handler exceptions are routed through Safe, so a failing action shows a notice
             // instead of escaping the event.
             if (click != null) btn.Click += (s, e) => Safe(click);
             return btn;
         }
-        public static System.Windows.Controls.Button IconBtn(string glyph, string tip, Action click, bool danger = false)
+        public static Button IconBtn(string glyph, string tip, Action click, bool danger = false)
         {
-            var btn = new System.Windows.Controls.Button { Content = Icon(glyph, 15), ToolTip = tip, Style = Style(danger ? "IconDanger" : "Icon") };
+            var btn = new Button { Content = Icon(glyph, 15), ToolTip = tip, Style = Style(danger ? "IconDanger" : "Icon") };
             if (click != null) btn.Click += (s, e) => Safe(click);
             return btn;
         }
 
-        public static System.Windows.Controls.CheckBox Switch(bool on, Action<bool> changed, string label = null)
+        public static CheckBox Switch(bool on, Action<bool> changed, string label = null)
         {
-            var cb = new System.Windows.Controls.CheckBox { IsChecked = on, Style = Style("Switch"), VerticalAlignment = VerticalAlignment.Center };
+            var cb = new CheckBox { IsChecked = on, Style = Style("Switch"), VerticalAlignment = VerticalAlignment.Center };
             if (label != null) cb.Content = T(label, 13, "#C9CEDD");
             // Click is used rather than Checked/Unchecked, so only user toggles report. Setting
             // IsChecked in code stays silent.
             cb.Click += (s, e) => Safe(() => { if (changed != null) changed(cb.IsChecked == true); });
             return cb;
         }
-        public static System.Windows.Controls.CheckBox Check(string label, bool on, Action<bool> changed)
+        public static CheckBox Check(string label, bool on, Action<bool> changed)
         {
-            var cb = new System.Windows.Controls.CheckBox { IsChecked = on, Style = Style("Check"), Content = label };
+            var cb = new CheckBox { IsChecked = on, Style = Style("Check"), Content = label };
             cb.Click += (s, e) => Safe(() => { if (changed != null) changed(cb.IsChecked == true); });
             return cb;
         }
 
         public static Border Badge(string text, string color, bool filled = false)
         {
-            var b = new Border
+            return new Border
             {
                 CornerRadius = new CornerRadius(6),
                 Padding = new Thickness(8, 2, 8, 2),
@@ -140,10 +139,9 @@ namespace Cyletix.Kit
                 Child = new TextBlock
                 {
                     Text = text, FontSize = 10.5, FontWeight = FontWeights.SemiBold,
-                    Foreground = filled ? System.Windows.Media.Brushes.White : B(color)
+                    Foreground = filled ? Brushes.White : B(color)
                 }
             };
-            return b;
         }
 
         // Labeled form field
@@ -172,8 +170,8 @@ namespace Cyletix.Kit
             left.Children.Add(slider);
             if (hint != null) left.Children.Add(new TextBlock { Text = hint, FontSize = 11, Foreground = B("#565F7A"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 14, 0) });
             root.Children.Add(left);
-            var box = new System.Windows.Controls.TextBox { Text = value.ToString(), VerticalAlignment = VerticalAlignment.Top, HorizontalContentAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 4, 0, 0) };
-            var unitTb = new TextBlock { Text = unit, FontSize = 11, Foreground = B("#565F7A"), HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 3, 4, 0) };
+            var box = new TextBox { Text = value.ToString(), VerticalAlignment = VerticalAlignment.Top, HorizontalContentAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 4, 0, 0) };
+            var unitTb = new TextBlock { Text = unit, FontSize = 11, Foreground = B("#565F7A"), HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 3, 4, 0) };
             var right = new StackPanel();
             right.Children.Add(box);
             right.Children.Add(unitTb);
@@ -285,9 +283,9 @@ namespace Cyletix.Kit
             // The actions panel must be added before the text panel. LastChildFill gives the
             // remaining width to the last child, which is the text.
             var dock = new DockPanel { Margin = new Thickness(0, 6, 0, 22), LastChildFill = true };
-            var right = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Bottom };
+            var right = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Bottom };
             foreach (var a in actions) { if (a is FrameworkElement fa) fa.Margin = new Thickness(10, 0, 0, 0); right.Children.Add(a); }
-            DockPanel.SetDock(right, System.Windows.Controls.Dock.Right);
+            DockPanel.SetDock(right, Dock.Right);
             dock.Children.Add(right);
             var left = new StackPanel();
             left.Children.Add(Kicker(kicker));
@@ -302,10 +300,10 @@ namespace Cyletix.Kit
         public static FrameworkElement SectionTitle(string icon, string title, string sub = null)
         {
             var sp = new StackPanel { Margin = new Thickness(0, 0, 0, 16) };
-            var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            var row = new StackPanel { Orientation = Orientation.Horizontal };
             var ic = Icon(icon, 16, "#FF2D4B"); ic.Margin = new Thickness(0, 0, 10, 0);
             row.Children.Add(ic);
-            row.Children.Add(new TextBlock { Text = title.ToUpperInvariant(), FontFamily = Display, FontWeight = FontWeights.Bold, FontSize = 14, Foreground = System.Windows.Media.Brushes.White, VerticalAlignment = VerticalAlignment.Center });
+            row.Children.Add(new TextBlock { Text = title.ToUpperInvariant(), FontFamily = Display, FontWeight = FontWeights.Bold, FontSize = 14, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center });
             sp.Children.Add(row);
             if (sub != null) { var st = T(sub, 12, "#7B8499"); st.Margin = new Thickness(26, 4, 0, 0); sp.Children.Add(st); }
             return sp;
@@ -319,7 +317,7 @@ namespace Cyletix.Kit
             if (control is FrameworkElement fe) { fe.VerticalAlignment = VerticalAlignment.Center; fe.Margin = new Thickness(18, 0, 0, 0); }
             // The control is docked right and added first, so the title/description panel added
             // last fills the rest of the row.
-            DockPanel.SetDock(control, System.Windows.Controls.Dock.Right);
+            DockPanel.SetDock(control, Dock.Right);
             dock.Children.Add(control);
             var left = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             left.Children.Add(T(title, 13.5, "#F2F4FA", FontWeights.SemiBold));
@@ -327,8 +325,7 @@ namespace Cyletix.Kit
             dock.Children.Add(left);
             // Only the top edge draws a divider, so the first row in a card usually passes divider
             // = false.
-            var wrap = new Border { Child = dock, Padding = new Thickness(0, 12, 0, 12), BorderBrush = B("#141A2A"), BorderThickness = new Thickness(0, divider ? 1 : 0, 0, 0) };
-            return wrap;
+            return new Border { Child = dock, Padding = new Thickness(0, 12, 0, 12), BorderBrush = B("#141A2A"), BorderThickness = new Thickness(0, divider ? 1 : 0, 0, 0) };
         }
 
         // A grid of columns (positive = star width, negative = fixed width) separated by gap columns
