@@ -41,7 +41,7 @@ namespace Cyletix.Kit
             status.Margin = new Thickness(0, 14, 0, 0);
             status.LineHeight = 19;
             body.Children.Add(status);
-            var note = Ui.T("You can keep using your PC while this runs. Do not turn it off.", 11.5, "#565F7A");
+            var note = Ui.T("You can keep using your PC while this runs. Do not turn it off.", 11.5, Ui.Faint);
             note.Margin = new Thickness(0, 12, 0, 0);
             body.Children.Add(note);
 
@@ -84,11 +84,11 @@ namespace Cyletix.Kit
         {
             var path = new Path
             {
-                Width = 26, Height = 26, Stroke = Ui.B("#FF2D4B"), StrokeThickness = 3,
+                Width = 26, Height = 26, Stroke = Ui.B(Ui.Acc), StrokeThickness = 3,
                 StrokeStartLineCap = PenLineCap.Round,
                 StrokeEndLineCap = PenLineCap.Round,
                 Data = Geometry.Parse("M13,2 A11,11 0 1 1 2,13"),
-                Effect = Ui.Glow("#FF2D4B", 10, 0.7)
+                Effect = Ui.Glow(Ui.Acc, 10, 0.7)
             };
             // Rotates about 13,13, the centre of the 26x26 arc.
             var rot = new RotateTransform(0, 13, 13);

@@ -18,20 +18,20 @@ namespace Cyletix.Kit
         /// A stat box: a small label, one large number in the given colour, and an
         /// optional line of context, on a card.
         /// </summary>
-        public static Border Stat(string label, string value, string sub = null, string color = "#F2F4FA", string icon = null)
+        public static Border Stat(string label, string value, string sub = null, string color = Ui.Text, string icon = null)
         {
             var stack = new StackPanel();
             var head = new StackPanel { Orientation = Orientation.Horizontal };
             if (icon != null)
             {
-                var ic = Ui.Icon(icon, 13, "#7B8499");
+                var ic = Ui.Icon(icon, 13, Ui.Faint2);
                 ic.Margin = new Thickness(0, 0, 7, 0);
                 head.Children.Add(ic);
             }
             head.Children.Add(new TextBlock
             {
                 Text = label.ToUpperInvariant(), FontFamily = Ui.Mono, FontSize = 10,
-                Foreground = Ui.B("#7B8499"), VerticalAlignment = VerticalAlignment.Center
+                Foreground = Ui.B(Ui.Faint2), VerticalAlignment = VerticalAlignment.Center
             });
             stack.Children.Add(head);
             stack.Children.Add(new TextBlock
@@ -42,7 +42,7 @@ namespace Cyletix.Kit
             if (sub != null)
                 stack.Children.Add(new TextBlock
                 {
-                    Text = sub, FontSize = 11.5, Foreground = Ui.B("#565F7A"),
+                    Text = sub, FontSize = 11.5, Foreground = Ui.B(Ui.Faint),
                     Margin = new Thickness(0, 2, 0, 0), TextWrapping = TextWrapping.Wrap
                 });
             return Ui.Card(stack, 16);
@@ -65,7 +65,7 @@ namespace Cyletix.Kit
         /// x label per point, thinned to what fits.
         /// </summary>
         public static FrameworkElement Line(IList<double> values, double width, double height,
-                                            string color = "#FF2D4B", Func<double, string> fmt = null,
+                                            string color = Ui.Acc, Func<double, string> fmt = null,
                                             IList<string> labels = null)
         {
             var c = new Canvas { Width = width, Height = height, ClipToBounds = false };
@@ -73,7 +73,7 @@ namespace Cyletix.Kit
 
             if (values == null || values.Count == 0)
             {
-                var none = Ui.T("No results yet: play a round to see your progress here.", 12.5, "#565F7A");
+                var none = Ui.T("No results yet: play a round to see your progress here.", 12.5, Ui.Faint);
                 Canvas.SetTop(none, height / 2 - 10);
                 c.Children.Add(none);
                 return c;
@@ -100,7 +100,7 @@ namespace Cyletix.Kit
                 // Four gridlines at 0, 1/3, 2/3 and 3/3 of the padded range.
                 double v = min + (max - min) * g / 3.0, y = Y(v);
                 c.Children.Add(new Line { X1 = padL, X2 = width, Y1 = y, Y2 = y, Stroke = Ui.B("#141A2A"), StrokeThickness = 1 });
-                var t = new TextBlock { Text = fmt(v), FontFamily = Ui.Mono, FontSize = 9.5, Foreground = Ui.B("#565F7A"),
+                var t = new TextBlock { Text = fmt(v), FontFamily = Ui.Mono, FontSize = 9.5, Foreground = Ui.B(Ui.Faint),
                     Width = padL - 8, TextAlignment = TextAlignment.Right };
                 Canvas.SetLeft(t, 0); Canvas.SetTop(t, y - 7);
                 c.Children.Add(t);
@@ -148,7 +148,7 @@ namespace Cyletix.Kit
                 int step = Math.Max(1, values.Count / 6);
                 for (int i = 0; i < values.Count; i += step)
                 {
-                    var t = new TextBlock { Text = labels[i], FontFamily = Ui.Mono, FontSize = 9.5, Foreground = Ui.B("#565F7A") };
+                    var t = new TextBlock { Text = labels[i], FontFamily = Ui.Mono, FontSize = 9.5, Foreground = Ui.B(Ui.Faint) };
                     Canvas.SetLeft(t, X(i) - 14); Canvas.SetTop(t, padT + h + 5);
                     c.Children.Add(t);
                 }
@@ -160,7 +160,7 @@ namespace Cyletix.Kit
         /// A horizontal bar for a named item against a fixed maximum. The fill takes its
         /// width from the track's actual width whenever the track is laid out.
         /// </summary>
-        public static FrameworkElement Bar(string label, double fraction, string valueText, string color = "#FF2D4B")
+        public static FrameworkElement Bar(string label, double fraction, string valueText, string color = Ui.Acc)
         {
             // Fraction is clamped to 0..1 so the fill never exceeds the track.
             fraction = Math.Max(0, Math.Min(1, fraction));
@@ -188,7 +188,7 @@ namespace Cyletix.Kit
         /// and big centred text.
         /// </summary>
         public static FrameworkElement Ring(double fraction, string center, string sub, double size = 150,
-                                            string color = "#FF2D4B")
+                                            string color = Ui.Acc)
         {
             // Capped below 1 because an arc whose end equals its start draws nothing; 0.9999 gives
             // a nearly full ring.
@@ -221,7 +221,7 @@ namespace Cyletix.Kit
                 FontSize = size * 0.22, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center });
             if (sub != null)
                 inner.Children.Add(new TextBlock { Text = sub, FontFamily = Ui.Mono, FontSize = 10,
-                    Foreground = Ui.B("#7B8499"), HorizontalAlignment = HorizontalAlignment.Center });
+                    Foreground = Ui.B(Ui.Faint2), HorizontalAlignment = HorizontalAlignment.Center });
             g.Children.Add(inner);
             return g;
         }

@@ -52,7 +52,7 @@ namespace Cyletix.Kit
         public static Brush Res(string key) { return (Brush)Application.Current.FindResource(key); }
         public static Style Style(string key) { return (Style)Application.Current.FindResource(key); }
 
-        public static TextBlock T(string text, double size = 13, string color = "#F2F4FA", FontWeight? weight = null, FontFamily font = null)
+        public static TextBlock T(string text, double size = 13, string color = Text, FontWeight? weight = null, FontFamily font = null)
         {
             return new TextBlock { Text = text, FontSize = size, Foreground = B(color), FontWeight = weight ?? FontWeights.Normal, FontFamily = font ?? Body, TextWrapping = TextWrapping.Wrap };
         }
@@ -148,9 +148,9 @@ namespace Cyletix.Kit
         public static FrameworkElement Field(string label, UIElement input, string hint = null)
         {
             var sp = new StackPanel { Margin = new Thickness(0, 0, 0, 14) };
-            sp.Children.Add(new TextBlock { Text = label.ToUpperInvariant(), FontSize = 10.5, FontWeight = FontWeights.Bold, Foreground = B("#7B8499"), Margin = new Thickness(0, 0, 0, 6) });
+            sp.Children.Add(new TextBlock { Text = label.ToUpperInvariant(), FontSize = 10.5, FontWeight = FontWeights.Bold, Foreground = B(Faint2), Margin = new Thickness(0, 0, 0, 6) });
             sp.Children.Add(input);
-            if (hint != null) sp.Children.Add(new TextBlock { Text = hint, FontSize = 11.5, Foreground = B("#565F7A"), Margin = new Thickness(0, 5, 0, 0), TextWrapping = TextWrapping.Wrap });
+            if (hint != null) sp.Children.Add(new TextBlock { Text = hint, FontSize = 11.5, Foreground = B(Faint), Margin = new Thickness(0, 5, 0, 0), TextWrapping = TextWrapping.Wrap });
             return sp;
         }
 
@@ -168,10 +168,10 @@ namespace Cyletix.Kit
             // 5; a 0–10 range gives 0 from the integer division, so it is raised to 1.
             var slider = new Slider { Minimum = min, Maximum = max, Value = value, Margin = new Thickness(0, 6, 14, 0), SmallChange = 1, LargeChange = Math.Max(1, (max - min) / 20) };
             left.Children.Add(slider);
-            if (hint != null) left.Children.Add(new TextBlock { Text = hint, FontSize = 11, Foreground = B("#565F7A"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 14, 0) });
+            if (hint != null) left.Children.Add(new TextBlock { Text = hint, FontSize = 11, Foreground = B(Faint), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 14, 0) });
             root.Children.Add(left);
             var box = new TextBox { Text = value.ToString(), VerticalAlignment = VerticalAlignment.Top, HorizontalContentAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 4, 0, 0) };
-            var unitTb = new TextBlock { Text = unit, FontSize = 11, Foreground = B("#565F7A"), HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 3, 4, 0) };
+            var unitTb = new TextBlock { Text = unit, FontSize = 11, Foreground = B(Faint), HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 3, 4, 0) };
             var right = new StackPanel();
             right.Children.Add(box);
             right.Children.Add(unitTb);
@@ -291,7 +291,7 @@ namespace Cyletix.Kit
             left.Children.Add(Kicker(kicker));
             var t = Title(title, 30); t.Margin = new Thickness(0, 6, 0, 0);
             left.Children.Add(t);
-            if (sub != null) { var st = T(sub, 13.5, "#8A93AD"); st.Margin = new Thickness(0, 6, 0, 0); left.Children.Add(st); }
+            if (sub != null) { var st = T(sub, 13.5, Muted); st.Margin = new Thickness(0, 6, 0, 0); left.Children.Add(st); }
             dock.Children.Add(left);
             return dock;
         }
@@ -301,11 +301,11 @@ namespace Cyletix.Kit
         {
             var sp = new StackPanel { Margin = new Thickness(0, 0, 0, 16) };
             var row = new StackPanel { Orientation = Orientation.Horizontal };
-            var ic = Icon(icon, 16, "#FF2D4B"); ic.Margin = new Thickness(0, 0, 10, 0);
+            var ic = Icon(icon, 16, Acc); ic.Margin = new Thickness(0, 0, 10, 0);
             row.Children.Add(ic);
             row.Children.Add(new TextBlock { Text = title.ToUpperInvariant(), FontFamily = Display, FontWeight = FontWeights.Bold, FontSize = 14, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center });
             sp.Children.Add(row);
-            if (sub != null) { var st = T(sub, 12, "#7B8499"); st.Margin = new Thickness(26, 4, 0, 0); sp.Children.Add(st); }
+            if (sub != null) { var st = T(sub, 12, Faint2); st.Margin = new Thickness(26, 4, 0, 0); sp.Children.Add(st); }
             return sp;
         }
 
@@ -320,8 +320,8 @@ namespace Cyletix.Kit
             DockPanel.SetDock(control, Dock.Right);
             dock.Children.Add(control);
             var left = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-            left.Children.Add(T(title, 13.5, "#F2F4FA", FontWeights.SemiBold));
-            if (desc != null) { var d = T(desc, 12, "#7B8499"); d.Margin = new Thickness(0, 3, 0, 0); left.Children.Add(d); }
+            left.Children.Add(T(title, 13.5, Text, FontWeights.SemiBold));
+            if (desc != null) { var d = T(desc, 12, Faint2); d.Margin = new Thickness(0, 3, 0, 0); left.Children.Add(d); }
             dock.Children.Add(left);
             // Only the top edge draws a divider, so the first row in a card usually passes divider
             // = false.
